@@ -1,0 +1,4 @@
+namespace PeDeF.Core;
+
+/// <summary>Ein erkanntes Wort mit Position und Größe.</summary>
+public readonly record struct OcrWord(string Text, double X, double Y, double Width, double Height);
