@@ -10,7 +10,3 @@ public sealed record DigitalId(
     /// </summary>
     public bool Expired => DateTime.UtcNow > ValidUntil;
 }
-
-/// <summary>Die Angaben für eine neue selbst signierte digitale ID.</summary>
-public sealed record DigitalIdRequest(
-    string Name, string? Organization = null, string? Email = null, string? Country = null, int ValidYears = 5);

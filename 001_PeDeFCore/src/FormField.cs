@@ -9,3 +9,6 @@ public sealed record FormField(
     string? Text,
     bool Checked,
     IReadOnlyList<string>? Options = null);
+
+/// <summary>Die Art eines Formularfelds.</summary>
+public enum FormFieldKind { Text, CheckBox, Radio, Combo, List, Signature, Other }

@@ -85,7 +85,7 @@ public static class PdfCommentService
         annot.Elements["/BS"] = border;
 
         // Punkte in Benutzerraum-Einheiten
-        var user = shape.Points.Select(p => space.ToUser(p.X, p.Y)).ToList();
+        var user = shape.Points.Select(p => space.ToUser(p.X, p.Y)).Select(u => (X: u.UserX, Y: u.UserY)).ToList();
         switch (shape.Kind)
         {
             case AnnotationKind.Ink or AnnotationKind.Highlight:

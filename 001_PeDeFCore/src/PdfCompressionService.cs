@@ -145,3 +145,6 @@ public static class PdfCompressionService
             _ => false,
         };
 }
+
+/// <summary>Die drei Stufen der Komprimierung.</summary>
+public enum CompressionLevel { Lossless, Normal, Strong }

@@ -86,3 +86,6 @@ public sealed class PdfExportService
         doc.Save(targetPath);
     }
 }
+
+/// <summary>Das Bildformat beim Export von Seiten.</summary>
+public enum ImageExportFormat { Png, Jpeg }

@@ -290,8 +290,8 @@ public static class PdfFormService
                 if (width <= 0 || height <= 0) continue;
                 areas.Add(new FormArea(
                     field.Name, kind, pageIndex, x, y, width, height,
-                    Choice: kind == FormFieldKind.Radio ? OnState(widget) : null,
-                    IsSigned: kind == FormFieldKind.Signature && field.Elements.ContainsKey("/V")));
+                    Option: kind == FormFieldKind.Radio ? OnState(widget) : null,
+                    Signed: kind == FormFieldKind.Signature && field.Elements.ContainsKey("/V")));
             }
         }
         return areas;

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using Enc = System.Text.Encoding;
 
@@ -193,8 +194,8 @@ public static class PdfPageMarkService
             // A random suffix keeps names unique per call, so a second stamp of the same kind
             // never overwrites an earlier resource entry.
             string xName = "/PdMk" + Guid.NewGuid().ToString("N")[..10];
-            PdfDictionary resources = page.Elements.GetDictionary(PdfPage.Keys.Resources)
-                                      ?? NewChild(doc, page, PdfPage.Keys.Resources);
+            PdfDictionary resources = page.Elements.GetDictionary("/Resources")
+                                      ?? NewChild(doc, page, "/Resources");
             (resources.Elements.GetDictionary("/XObject") ?? NewChild(doc, resources, "/XObject"))
                 .Elements[xName] = appearance.Reference;
 

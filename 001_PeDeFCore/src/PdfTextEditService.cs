@@ -105,3 +105,14 @@ public readonly record struct TextMatch(
     double Width,
     double Height,
     string Text);
+
+/// <summary>Eine Textstelle zum Überdecken, normiert (0..1, Ursprung oben links), mit optionalem Ersatztext.</summary>
+public readonly record struct TextEditMark(
+    double X,
+    double Y,
+    double Width,
+    double Height,
+    string? NewText,
+    double FontSize,
+    string TextHex,
+    string BackgroundHex);

@@ -5,10 +5,10 @@ using UglyToad.PdfPig.Core;
 
 namespace PeDeF.Core;
 
-/// <summary>Ein Wort mit seiner Lage in PDF-Punkten (Ursprung unten links, y nach oben).</summary>
+/// <summary>Ein Wort mit seiner Lage, normiert (0..1 der Seite, Ursprung oben links).</summary>
 public readonly record struct TextWord(string Text, double X, double Y, double Width, double Height);
 
-/// <summary>Eine Textzeile mit Lage in PDF-Punkten (Ursprung unten links) und Schriftgröße.</summary>
+/// <summary>Eine Textzeile mit Lage, normiert (0..1 der Seite, Ursprung oben links), und Schriftgröße in Punkten.</summary>
 public readonly record struct TextLine(
     string Text,
     double X,
@@ -16,3 +16,176 @@ public readonly record struct TextLine(
     double Width,
     double Height,
     double FontSize);
+
+/// <summary>
+/// Liest den Text eines PDFs mit PdfPig: Wörter, Zeilen, Suchtreffer, Lesezeichen und reinen Text.
+/// Alle Lagen sind normiert (0..1 der sichtbaren Seite, Ursprung oben links, über <see cref="PageSpace"/>).
+/// </summary>
+public sealed class PdfTextService
+{
+    public IReadOnlyList<TextWord> GetWords(byte[] pdf, int pageIndex)
+    {
+        using var document = UglyToad.PdfPig.PdfDocument.Open(pdf);
+        var spaces = PageSpaces(pdf);
+        return WordsOf(document.GetPage(pageIndex + 1), spaces[pageIndex]);
+    }
+
+    /// <summary>
+    /// Fasst Wörter, deren senkrechte Mitten nahe beieinander liegen, zu Zeilen zusammen: von oben
+    /// nach unten, in der Zeile von links nach rechts. Die Schriftgröße bleibt hier 0 (unbekannt).
+    /// </summary>
+    public static IReadOnlyList<TextLine> GroupIntoLines(IEnumerable<TextWord> words)
+        => Group(words).Select(line => ToLine(line)).ToList();
+
+    public TextLine? FindLineAt(byte[] pdf, int pageIndex, double x, double y)
+    {
+        using var document = UglyToad.PdfPig.PdfDocument.Open(pdf);
+        var space = PageSpaces(pdf)[pageIndex];
+        var page = document.GetPage(pageIndex + 1);
+        foreach (var line in Group(WordsOf(page, space)))
+        {
+            var found = ToLine(line);
+            if (x < found.X || x > found.X + found.Width || y < found.Y || y > found.Y + found.Height) continue;
+            // Die Schriftgröße der Zeile: die häufigste Buchstabengröße in ihrem Kasten.
+            var sizes = page.Letters
+                .Where(l => line.Any(w => Contains(w, space.ToNormalized(l.GlyphRectangle.Centroid.X, l.GlyphRectangle.Centroid.Y))))
+                .Select(l => Math.Round(l.PointSize, 1))
+                .ToList();
+            double size = sizes.Count == 0 ? 0 : sizes.GroupBy(s => s).OrderByDescending(g => g.Count()).First().Key;
+            return found with { FontSize = size };
+        }
+        return null;
+    }
+
+    /// <summary>Sucht ohne Rücksicht auf Groß-/Kleinschreibung in jeder Zeile; ein Treffer darf Wörter überspannen.</summary>
+    public IReadOnlyList<TextMatch> Search(byte[] pdf, string query)
+    {
+        var matches = new List<TextMatch>();
+        if (string.IsNullOrWhiteSpace(query)) return matches;
+        using var document = UglyToad.PdfPig.PdfDocument.Open(pdf);
+        var spaces = PageSpaces(pdf);
+        for (int i = 0; i < document.NumberOfPages; i++)
+        {
+            foreach (var line in Group(WordsOf(document.GetPage(i + 1), spaces[i])))
+            {
+                // Zeilentext mit dem Anfang jedes Wortes darin, um Treffer auf Wörter abzubilden.
+                var starts = new List<int>();
+                var text = new System.Text.StringBuilder();
+                foreach (var word in line)
+                {
+                    if (text.Length > 0) text.Append(' ');
+                    starts.Add(text.Length);
+                    text.Append(word.Text);
+                }
+                var lineText = text.ToString();
+                for (int at = lineText.IndexOf(query, StringComparison.CurrentCultureIgnoreCase); at >= 0;
+                     at = lineText.IndexOf(query, at + Math.Max(1, query.Length), StringComparison.CurrentCultureIgnoreCase))
+                {
+                    int first = starts.FindLastIndex(s => s <= at);
+                    int last = starts.FindLastIndex(s => s < at + query.Length);
+                    var box = ToLine(line.GetRange(first, last - first + 1));
+                    matches.Add(new TextMatch(i, box.X, box.Y, box.Width, box.Height, lineText.Substring(at, query.Length)));
+                }
+            }
+        }
+        return matches;
+    }
+
+    /// <summary>Die Lesezeichen in Baumreihenfolge mit Zielseite (0-basiert, -1 ohne Seitenziel) und Ebene.</summary>
+    public IReadOnlyList<OutlineItem> GetOutline(byte[] pdf)
+    {
+        var items = new List<OutlineItem>();
+        using var document = UglyToad.PdfPig.PdfDocument.Open(pdf);
+        if (!document.TryGetBookmarks(out var bookmarks)) return items;
+        void Walk(IEnumerable<UglyToad.PdfPig.Outline.BookmarkNode> nodes)
+        {
+            foreach (var node in nodes)
+            {
+                int page = node is UglyToad.PdfPig.Outline.DocumentBookmarkNode target ? target.PageNumber - 1 : -1;
+                items.Add(new OutlineItem(node.Title, page, node.Level));
+                Walk(node.Children);
+            }
+        }
+        Walk(bookmarks.Roots);
+        return items;
+    }
+
+    /// <summary>
+    /// Der Text aller Seiten Zeile für Zeile. Größere Lücken zwischen Wörtern (Spalten) werden zu
+    /// einem Tabulator, damit <see cref="TextTableService"/> die Spalten trennen kann.
+    /// </summary>
+    public string ExtractText(byte[] pdf)
+    {
+        var text = new System.Text.StringBuilder();
+        using var document = UglyToad.PdfPig.PdfDocument.Open(pdf);
+        var spaces = PageSpaces(pdf);
+        for (int i = 0; i < document.NumberOfPages; i++)
+        {
+            foreach (var line in Group(WordsOf(document.GetPage(i + 1), spaces[i])))
+            {
+                for (int w = 0; w < line.Count; w++)
+                {
+                    if (w > 0)
+                    {
+                        // Mehr als eine Zeichenhöhe Abstand gilt als Spaltengrenze.
+                        double gap = line[w].X - (line[w - 1].X + line[w - 1].Width);
+                        text.Append(gap > Math.Max(line[w].Height, line[w - 1].Height) ? '\t' : ' ');
+                    }
+                    text.Append(line[w].Text);
+                }
+                text.Append('\n');
+            }
+            text.Append('\n');
+        }
+        return text.ToString();
+    }
+
+    private static IReadOnlyList<PageSpace> PageSpaces(byte[] pdf)
+    {
+        using var document = PdfReader.Open(new MemoryStream(pdf, writable: false), PdfDocumentOpenMode.Import);
+        return document.Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(PageSpace.Of).ToList();
+    }
+
+    private static List<TextWord> WordsOf(Page page, PageSpace space)
+    {
+        var words = new List<TextWord>();
+        foreach (Word word in page.GetWords())
+        {
+            if (string.IsNullOrWhiteSpace(word.Text)) continue;
+            PdfRectangle box = word.BoundingBox;
+            var (x, y, w, h) = space.ToNormalizedRect(box.Left, box.Bottom, box.Right, box.Top);
+            words.Add(new TextWord(word.Text, x, y, w, h));
+        }
+        return words;
+    }
+
+    private static bool Contains(TextWord word, (double X, double Y) point)
+        => point.X >= word.X && point.X <= word.X + word.Width && point.Y >= word.Y && point.Y <= word.Y + word.Height;
+
+    private static List<List<TextWord>> Group(IEnumerable<TextWord> words)
+    {
+        var lines = new List<List<TextWord>>();
+        foreach (var word in words.OrderBy(w => w.Y + w.Height / 2))
+        {
+            double centre = word.Y + word.Height / 2;
+            // Ein Wort gehört zur letzten Zeile, wenn seine Mitte innerhalb der halben Höhe von deren Mitte liegt.
+            var line = lines.Count > 0 ? lines[^1] : null;
+            if (line != null)
+            {
+                double lineCentre = line.Average(w => w.Y + w.Height / 2);
+                double tolerance = Math.Max(word.Height, line.Max(w => w.Height)) / 2;
+                if (Math.Abs(centre - lineCentre) <= tolerance) { line.Add(word); continue; }
+            }
+            lines.Add([word]);
+        }
+        foreach (var line in lines) line.Sort((a, b) => a.X.CompareTo(b.X));
+        return lines;
+    }
+
+    private static TextLine ToLine(List<TextWord> words)
+    {
+        double left = words.Min(w => w.X), top = words.Min(w => w.Y);
+        double right = words.Max(w => w.X + w.Width), bottom = words.Max(w => w.Y + w.Height);
+        return new TextLine(string.Join(" ", words.Select(w => w.Text)), left, top, right - left, bottom - top, 0);
+    }
+}

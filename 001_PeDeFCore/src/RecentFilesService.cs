@@ -105,3 +105,6 @@ public sealed class RecentFilesService
         Path.GetFullPath(a), Path.GetFullPath(b),
         OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
 }
+
+/// <summary>Eine zuletzt geöffnete Datei.</summary>
+public sealed record RecentFile(string Path, string Name, DateTime LastOpenedUtc, long SizeBytes);

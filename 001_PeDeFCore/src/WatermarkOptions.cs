@@ -50,3 +50,12 @@ public sealed record HeaderFooterOptions(
     public bool IsEmpty => new[] { HeaderLeft, HeaderCenter, HeaderRight,
         FooterLeft, FooterCenter, FooterRight }.All(string.IsNullOrWhiteSpace);
 }
+
+/// <summary>Die Art einer Seitenmarke; ihr Name steht als Kennung im PDF.</summary>
+public enum PageMarkKind { Watermark, PageNumber, HeaderFooter }
+
+/// <summary>Die Lage eines Seitenstempels am Rand.</summary>
+public enum StampPosition { TopLeft, TopCenter, TopRight, BottomLeft, BottomCenter, BottomRight }
+
+/// <summary>Der Zahlenstil der Seitenzahlen.</summary>
+public enum PageNumberStyle { Arabic, RomanLower, RomanUpper, LetterLower, LetterUpper }
