@@ -7,7 +7,7 @@ namespace PeDeF.Core;
 /// Eingebettete Schriften für PDFsharp – unabhängig von den installierten System-Schriften.
 /// Liberation Sans – metrikkompatibel zu Arial/Helvetica.
 /// </summary>
-internal sealed class EmbeddedFontResolver : IFontResolver
+public sealed class EmbeddedFontResolver : IFontResolver
 {
     public const string FaceName = "LiberationSans";
     private const string SerifFace = "LiberationSerif";

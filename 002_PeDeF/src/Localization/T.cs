@@ -10,14 +10,17 @@ namespace PeDeF.Localization;
 public sealed class T(string text = null) : MarkupExtension(key : text)
 {
     /// <summary>
-    /// Resolves the key through Strings.Get at call time, so the result follows the language
+    /// Resolves the key through Loc.T at call time, so the result follows the language
     /// current at that moment. When Format is set, the formatted text is used as the lookup key
     /// instead of the raw key.
     /// </summary>
     public string ProvideValue(IServiceProvider serviceProvider)
     {
-        return Strings.Get(Value);
+        return PeDeF.Core.Loc.T(Value);
     }
+
+    /// <summary>The text of a German key in the current language, for code.</summary>
+    public static string Get(string key) => PeDeF.Core.Loc.T(key);
 }
 
 // =========================

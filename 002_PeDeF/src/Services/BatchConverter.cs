@@ -33,6 +33,54 @@ internal static class BatchConverter
         [".png", ".jpg", ".jpeg", ".webp", ".bmp", ".gif", ".tif", ".tiff"];
 
     /// <summary>
+    /// Wandelt eine Datei in das Ziel um (<see cref="Targets"/>) und legt das Ergebnis unter
+    /// gleichem Namen in <paramref name="outputFolder"/> ab. Gibt den Pfad des Ergebnisses zurück
+    /// (bei Bildern den Ordner).
+    /// </summary>
+    public static async Task<string> ConvertAsync(string input, string target, string outputFolder)
+    {
+        var name = Path.GetFileNameWithoutExtension(input);
+        bool isPdf = string.Equals(Path.GetExtension(input), ".pdf", StringComparison.OrdinalIgnoreCase);
+        if (target != "pdf" && !isPdf)
+            throw new InvalidOperationException(Loc.T("Dieses Ziel braucht eine PDF-Datei."));
+        var output = Path.Combine(outputFolder, name + "." + target);
+        var work = Path.Combine(Path.GetTempPath(), OfficeConversionService.WorkDirPrefix + Guid.NewGuid().ToString("N"));
+        try
+        {
+            switch (target)
+            {
+                case "pdf" when ImageExtensions.Contains(Path.GetExtension(input).ToLowerInvariant()):
+                    new PdfExportService().ImagesToPdf([input], output);
+                    break;
+                case "pdf" when isPdf:
+                    File.Copy(input, output, overwrite: true);
+                    break;
+                case "pdf":
+                    await ViaOfficeAsync(input, "pdf", null!, output, work);
+                    break;
+                case "png" or "jpg":
+                    new PdfExportService().ExportPagesAsImages(File.ReadAllBytes(input), outputFolder, name,
+                        target == "png" ? ImageExportFormat.Png : ImageExportFormat.Jpeg, 200);
+                    return outputFolder;
+                case "pptx":
+                    await ViaOfficeAsync(input, "pptx:Impress MS PowerPoint 2007 XML", "draw_pdf_import", output, work);
+                    break;
+                case "txt":
+                    await ViaOfficeAsync(input, "txt:Text", null!, output, work);
+                    break;
+                default:
+                    await ViaOfficeAsync(input, target, "writer_pdf_import", output, work);
+                    break;
+            }
+            return output;
+        }
+        finally
+        {
+            if (Directory.Exists(work)) Directory.Delete(work, recursive: true);
+        }
+    }
+
+    /// <summary>
     /// Each run writes into its own GUID-named subfolder of workDirectory, so parallel conversions
     /// of files with the same name do not collide. The result is then moved onto target.
     /// </summary>

@@ -23,8 +23,8 @@ public sealed class AnnotationData
 
     /// <summary>Formen → editierbare Shape auf dem Canvas.</summary>
     public bool IsShape => Kind is AnnotationKind.Rectangle or AnnotationKind.Line or AnnotationKind.Ellipse
-        or AnnotationKind.Chord or AnnotationKind.Circle or AnnotationKind.Underline or AnnotationKind.StrikeOut
-        or AnnotationKind.Highlight or AnnotationKind.Triangle or AnnotationKind.Arrow or AnnotationKind.TextBox;
+        or AnnotationKind.Underline or AnnotationKind.Strikethrough
+        or AnnotationKind.Highlight or AnnotationKind.Arrow or AnnotationKind.TextBox;
 
     public Annotation ToCore() => new(Kind,
         Points.ConvertAll(p => new InkPoint(p.X, p.Y)),

@@ -23,20 +23,20 @@ public partial class CommentItem : ObservableObject
     public string TypeLabel => Info.Shape?.Kind switch
     {
         AnnotationKind.Ink => Loc.T("Freihand"),
-        AnnotationKind.Marker => "Marker",
+        AnnotationKind.Highlight => "Marker",
         AnnotationKind.Rectangle => Loc.T("Rechteck"),
         AnnotationKind.Ellipse => "Ellipse",
         AnnotationKind.Line => Loc.T("Linie"),
         AnnotationKind.Arrow => Loc.T("Pfeil"),
-        AnnotationKind.FreeText => "Text",
+        AnnotationKind.Text => "Text",
         AnnotationKind.TextBox => Loc.T("Textfeld"),
         AnnotationKind.Note => Loc.T("Notiz"),
         AnnotationKind.Underline => Loc.T("Unterstreichung"),
-        AnnotationKind.StrikeOut => Loc.T(""),
-        AnnotationKind.Highlight => Loc.T("Hervorhebung"),
+        AnnotationKind.Strikethrough => Loc.T(""),
+        AnnotationKind.AreaHighlight => Loc.T("Hervorhebung"),
         AnnotationKind.Stamp => Loc.T("Stempel"),
         AnnotationKind.Image => Loc.T("Bild"),
-        AnnotationKind.FormSymbol => Loc.T("Formularsymbol"),
+        AnnotationKind.Symbol => Loc.T("Formularsymbol"),
         _ => Info.Subtype switch
         {
             "Highlight" => Loc.T("Hervorhebung"),

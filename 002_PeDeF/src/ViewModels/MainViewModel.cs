@@ -110,7 +110,7 @@ public partial class MainViewModel : ViewModelBase
     [ObservableProperty] private double textSize = 12;
     [ObservableProperty] private int toolOpacity = 100;
     [ObservableProperty] private string textFont = "Sans";
-    public static IReadOnlyList<string> TextFonts => AnnotationFonts.Families;
+    public static IReadOnlyList<string> TextFonts => EmbeddedFontResolver.Families;
 
     /// <summary>Autor neuer Kommentare: Einstellung, sonst der Windows-Benutzername.</summary>
     public string CommentAuthor =>
@@ -449,7 +449,7 @@ public partial class MainViewModel : ViewModelBase
     public bool IsCropTool => ActiveTool == AnnotationTool.Crop;
     public bool IsTextEditTool => ActiveTool == AnnotationTool.TextEdit;
     public bool IsLinkTool => ActiveTool == AnnotationTool.Link;
-    public bool IsDrawTool => AnnotateMode && !IsRedactTool && !IsCropTool && !IsTextEditTool && !IsLinkTool && !IsScreenshotTool && ActiveTool is not AnnotationTool.Parens and not AnnotationTool.Speech and not AnnotationTool.SignatureName and not AnnotationTool.EditObject;
+    public bool IsDrawTool => AnnotateMode && !IsRedactTool && !IsCropTool && !IsTextEditTool && !IsLinkTool && !IsScreenshotTool && ActiveTool is not AnnotationTool.EditObject;
     public bool IsScreenshotTool => ActiveTool == AnnotationTool.Screenshot;
     public bool IsHighlightTool => ActiveTool is AnnotationTool.Marker or AnnotationTool.AreaHighlight or AnnotationTool.Highlight;
     [ObservableProperty] private Color inkColor = Colors.Red;

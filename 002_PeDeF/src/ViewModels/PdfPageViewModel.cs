@@ -16,7 +16,7 @@ public sealed class PdfPageViewModel : ObservableObject
     /// Without an explicit size the page is treated as A4.
     /// </summary>
     public PdfPageViewModel(MainViewModel owner, int index, Bitmap image)
-        : this(owner, index, image, PageSize.A4.widthPt, PageSize.A4.heightPt) { }
+        : this(owner, index, image, PageSize.A4.Width, PageSize.A4.Height) { }
 
     public PdfPageViewModel(MainViewModel owner, int index, Bitmap image, double widthPt, double heightPt)
     {

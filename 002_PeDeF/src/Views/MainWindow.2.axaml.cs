@@ -377,10 +377,24 @@ public partial class MainWindow : Window
         if (paths.Count == 0) return;
 
         // In neuem Tab öffnen (nicht den aktuellen überschreiben)
-        await OpenInNewTab(async _ =>
+        await OpenInNewTab(async created =>
         {
-            if (AppModel.ActiveMain is not { } created) return false;
-            return await created.RunOpenAsync(() => ShellViewModel.BuildImagesPdfAsync(paths));
+            var work = CreatePrivateWorkDir();
+            try
+            {
+                var target = Path.Combine(work, "bilder.pdf");
+                await System.Threading.Tasks.Task.Run(() => new PdfExportService().ImagesToPdf(paths, target));
+                return await created.ShowImportedAsync(await System.IO.File.ReadAllBytesAsync(target), Loc.T("Bilder") + ".pdf");
+            }
+            catch (Exception ex)
+            {
+                created.ReportError(Loc.F($"Konnte nicht geöffnet werden: {ex.Message}"));
+                return false;
+            }
+            finally
+            {
+                TryDeleteDir(work);
+            }
         });
     }
 
@@ -395,24 +409,26 @@ public partial class MainWindow : Window
             _shell.Active?.ReportError(Loc.T("Für die Konvertierung wird LibreOffice benötigt (nicht gefunden)."));
             return;
         }
-        await OpenInNewTab(async _ =>
+        await OpenInNewTab(async fresh =>
         {
-            if (AppModel.ActiveMain is not { } fresh) return false;
-            return await fresh.RunOpenAsync(async () =>
+            var work = CreatePrivateWorkDir();
+            try
             {
-                var work = CreatePrivateWorkDir();
-                try
-                {
-                    var realized = await office.ConvertAsync(path, "pdf", Path.Combine(work, "out"));
-                    // The converted PDF is read into memory before the finally block deletes the
-                    // work directory.
-                    return await System.IO.File.ReadAllBytesAsync(realized);
-                }
-                finally
-                {
-                    TryDeleteDir(work);
-                }
-            });
+                var realized = await office.ConvertAsync(path, "pdf", Path.Combine(work, "out"));
+                // The converted PDF is read into memory before the finally block deletes the
+                // work directory.
+                var bytes = await System.IO.File.ReadAllBytesAsync(realized);
+                return await fresh.ShowImportedAsync(bytes, Path.GetFileNameWithoutExtension(path) + ".pdf");
+            }
+            catch (Exception ex)
+            {
+                fresh.ReportError(Loc.F($"Konnte nicht geöffnet werden: {ex.Message}"));
+                return false;
+            }
+            finally
+            {
+                TryDeleteDir(work);
+            }
         });
     }
 

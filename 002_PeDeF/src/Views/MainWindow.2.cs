@@ -19,10 +19,6 @@ using Avalonia.Media;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 using PeDeF.Core;
-using PeDeF.Core.Html;
-using PeDeF.Core.Ocr;
-using PeDeF.Core.Redaction;
-using PeDeF.Core.Signing;
 using PeDeF.Services;
 using PeDeF.ViewModels;
 
@@ -57,7 +53,7 @@ public partial class MainWindow : Window
                 // checked one becomes unchecked.
                 await vm.SetFormCheckAsync(area, field is not { Checked: true });
                 return;
-            case FormFieldKind.RadioButton:
+            case FormFieldKind.Radio:
                 // A radio area without an option value drops through to the "cannot fill" message
                 // below.
                 if (area.Option is { } option)
@@ -66,8 +62,8 @@ public partial class MainWindow : Window
                     return;
                 }
                 break;
-            case FormFieldKind.ComboBox:
-            case FormFieldKind.ListBox:
+            case FormFieldKind.Combo:
+            case FormFieldKind.List:
             {
                 var options = field?.Options;
                 // A list field with no options also falls through to that message.
@@ -511,11 +507,13 @@ public partial class MainWindow : Window
         }
         // Restored tabs skip the password prompt and stay out of recent files and history.
         foreach (var entry in pending)
-            await OpenInNewTab(vm => vm.OpenAsync(entry.OriginalPath, new OpenOptions
+            await OpenInNewTab(async vm =>
             {
-                SuppressPasswordPrompt = true, RestoredFromRecovery = true,
-                SuppressGroupProposal = true, SuppressRecent = true, SuppressHistory = true,
-            }));
+                // The recovered copy is opened, then taken over under the original path.
+                if (!await vm.LoadPdfAsync(store.FileOf(entry), null, remember: false)) return false;
+                vm.AdoptRecovered(entry);
+                return true;
+            });
     }
 
     private static bool IsEncrypted(string path)

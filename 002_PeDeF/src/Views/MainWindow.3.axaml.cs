@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         // These two tools create a new document from other files, so they run before the
         // open-document check and need no PDF loaded.
         if (id == "imagestopdf") { OnImagesToPdfClick(this, args); return; }
-        if (id == "openoffice") { OnOfficeToPdfClick(this, args); return; }
+        if (id == "openoffice") { OnOpenOfficeClick(this, args); return; }
 
         // Every other tool acts on an open document; without one the user is asked to open a PDF
         // first, and cancelling that aborts the tool.
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
         // The separator is added only when there are stored stamps to separate from the presets.
         if (textStamps.Count + imagePaths.Count > 0) menu.Items.Add(new Separator());
         foreach (var stamp in textStamps)
-            menu.Items.Add(Item(stamp.Text, () => ArmStamp(vm, stamp.Text, stamp.ColorHex)));
+            menu.Items.Add(Item(StampLabel(stamp), () => ArmStamp(vm, stamp.Compose(System.DateTime.Now), stamp.ColorHex)));
         for (var i = 0; i < imagePaths.Count; i++)
         {
             // The path is copied into a loop-local so each menu item keeps its own path.
@@ -424,6 +424,9 @@ public partial class MainWindow : Window
         await PlaceImageAsync(vm, bytes, aspect, 0.3, 0.1, 0.1, message);
     }
 
+    /// <summary>Wie ein gespeicherter Stempel in Listen heißt: seine Zeilen, dazu „Datum“/„Uhrzeit“.</summary>
+    internal static string StampLabel(TextStamp stamp) => stamp.Label(Loc.T("Datum"), Loc.T("Uhrzeit"));
+
     private static void ArmStamp(MainViewModel vm, string text, string colorHex)
     {
         // The stamp is only armed here; it is placed by the next click on a page under the Stamp
@@ -451,11 +454,10 @@ public partial class MainWindow : Window
         // passed on means all pages.
         var scope = selection.Count > 0 ? Loc.F($"auf {selection.Count} ausgewählten Seite(n)") : Loc.T("im ganzen Dokument");
         var confirm = new ConfirmWindow(
-            Loc.F($"Kommentare und Formularfelder {scope} abflachen?\n" +
-                  "Sie werden fester Bestandteil der Seite und sind danach nicht mehr bearbeitbar."),
+            Loc.F($"Kommentare und Formularfelder {scope} abflachen?\nSie werden fester Bestandteil der Seite und sind danach nicht mehr bearbeitbar."),
             Loc.T("Abflachen"));
         if (!await confirm.ShowDialog<bool>(this)) return;
-        if (await vm.FlattenAsync(selection.Count > 0 ? selection : null, updateKeepMarkers: true))
+        if (await vm.FlattenAsync(selection.Count > 0 ? selection : null, includeFormFields: true))
             vm.ReportInfo(Loc.T("Abgeflacht – Kommentare und Formularfelder sind jetzt Seiteninhalt."));
     }
 

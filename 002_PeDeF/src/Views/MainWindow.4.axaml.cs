@@ -111,7 +111,7 @@ public partial class MainWindow : Window
 
         // Tab drag & drop: mouse moves reorder tabs live; releasing away from
         // the tab strip tears the tab off into a new window.
-        if (FindControl<ItemsControl>("TabList") is { } tabList)
+        if (this.FindControl<ItemsControl>("TabList") is { } tabList)
         {
             // handledEventsToo is needed because the tab buttons mark pointer events handled.
             // Without it the strip would never see presses, moves or releases that start on a tab.
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         }
 
         // Fit modes follow the viewport.
-        if (FindControl<ScrollViewer>("ViewerScroll") is { } viewerScroll)
+        if (this.FindControl<ScrollViewer>("ViewerScroll") is { } viewerScroll)
         {
             viewerScroll.SizeChanged += (_, _) => ReapplyFit();
             // Tunnel routing stops auto-scroll before any control inside the viewer handles the
@@ -566,7 +566,7 @@ public partial class MainWindow : Window
     private Size ViewportSize()
     {
         // The size is zero when the viewer control is missing.
-        return FindControl<ScrollViewer>("ViewerScroll") is { } sv ? sv.Bounds.Size : default;
+        return this.FindControl<ScrollViewer>("ViewerScroll") is { } sv ? sv.Bounds.Size : default;
     }
 
     private void OnFitClick(object? sender, RoutedEventArgs e)

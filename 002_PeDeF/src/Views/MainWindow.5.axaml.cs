@@ -49,13 +49,6 @@ public partial class MainWindow : Window
         (PeDeF.Core.Loc.T("ERHALTEN"),    "#1D4ED8"),
     };
 
-    // Safe-open: only these formats get a real viewer. Checked case-insensitively.
-    private static readonly HashSet<string> SafeOpenExtensions = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ".pdf", ".txt",
-        ".png", ".jpg", ".jpeg", ".gif", ".bmp", ".tif", ".tiff", ".webp",
-    };
-
     private static readonly string[] ImageExtensions =
         { ".png", ".jpg", ".jpeg", ".webp", ".bmp", ".gif", ".tif", ".tiff" };
 

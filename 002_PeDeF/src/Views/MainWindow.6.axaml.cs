@@ -17,7 +17,7 @@ public partial class MainWindow : Window
 {
     // ──────────────────────────────── Dateiaktionen
 
-    private async void MenuCompress_Click(object? sender, RoutedEventArgs e)
+    private async void OnCompressClick(object? sender, RoutedEventArgs e)
     {
         var vm = DataContext as MainViewModel;
         if (vm?.Session == null) return;
@@ -37,7 +37,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void MenuFillForm_Click(object? sender, RoutedEventArgs e)
+    private async void OnFillFormClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainViewModel { Session: not null } vm) return;
 

@@ -9,7 +9,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using PeDeF.Core;
 using PeDeF.Localization;
-using PeDeF.Overlays;
 using PeDeF.ViewModels;
 using PeDeF.Views;
 using System.IO;
@@ -23,7 +22,7 @@ public partial class MainWindow : Window
     /// Signs the open document into a new file. Any cancelled dialog or unmet precondition ends the
     /// flow silently, before anything is written.
     /// </summary>
-    private async Task OnDigitalSignatureAsync(MainViewModel vm, FormArea? field)
+    private async Task SignWithCertificateAsync(MainViewModel vm, FormArea? field)
     {
         if (vm.Session is null || vm.Pages.Count == 0 || !vm.EnsureEditable())
             return;
@@ -40,7 +39,7 @@ public partial class MainWindow : Window
         {
             // Reading the identity up front rejects a wrong password or unreadable file before the
             // user is asked for a reason or target.
-            who = await Task.Run(() => PdfSigner.GetCertificateIdentity(pfx, pfxPassword));
+            who = await Task.Run(() => PdfSignatureService.DescribeCertificate(pfx, pfxPassword));
         }
         catch (Exception ex)
         {
@@ -79,8 +78,8 @@ public partial class MainWindow : Window
         {
             // The session is captured before leaving the UI thread so the background call uses the
             // session that was current at that moment.
-            PageSession session = vm.Session;
-            await Task.Run(() => session.ApplyDigitalSignature(target, pfx, pfxPassword, info));
+            PdfEditSession session = vm.Session;
+            await Task.Run(() => session.SignToFile(target, pfx, pfxPassword, info));
             vm.ReportInfo(Loc.F($"Signierte Datei erstellt: {Path.GetFileName(target)}"));
         }
         catch (Exception ex)

@@ -1,6 +1,4 @@
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
@@ -13,11 +11,8 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using SkiaSharp;
 using PeDeF.Localization;
-using PeDeF.PdfEngine;
 using AvaloniaBitmap = Avalonia.Media.Imaging.Bitmap;
-using PdfRect = PeDeF.PdfEngine.Rect;
 #if WINDOWS
 using System.Speech.Synthesis;
 #endif
@@ -43,10 +38,12 @@ public partial class MainWindow : Window
         flyout.Items.Add(CreateConvertMenuItem("PDF → RTF", OnExportRtfClick));
         flyout.Items.Add(CreateConvertMenuItem("PDF → XML", OnExportXmlClick));
         flyout.Items.Add(new Separator());
-        flyout.Items.Add(CreateConvertMenuItem("Word → PDF", OnOfficeToPdfClick, "word"));
-        flyout.Items.Add(CreateConvertMenuItem("Excel → PDF", OnOfficeToPdfClick, "excel"));
-        flyout.Items.Add(CreateConvertMenuItem("PowerPoint → PDF", OnOfficeToPdfClick, "ppt"));
+        flyout.Items.Add(CreateConvertMenuItem("Word → PDF", OnOpenOfficeClick, "word"));
+        flyout.Items.Add(CreateConvertMenuItem("Excel → PDF", OnOpenOfficeClick, "excel"));
+        flyout.Items.Add(CreateConvertMenuItem("PowerPoint → PDF", OnOpenOfficeClick, "ppt"));
         flyout.Items.Add(CreateConvertMenuItem(new T("Bilder → PDF").ProvideValue(null), OnImagesToPdfClick));
+        flyout.Items.Add(new Separator());
+        flyout.Items.Add(CreateConvertMenuItem(T.Get("Stapelverarbeitung…"), OnBatchClick));
 
         return flyout;
     }

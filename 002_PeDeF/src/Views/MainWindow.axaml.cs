@@ -50,6 +50,7 @@ public partial class MainWindow : Window
     {
         _shell = new PeDeF.ViewModels.ShellViewModel();
         InitializeComponent();
+        InitTemplates();
 
         // Die eigene Titelleiste (System-Chrome ist aus) braucht Ziehen, Doppelklick und Buttons.
         InitTitleBar();

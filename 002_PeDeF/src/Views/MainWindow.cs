@@ -21,16 +21,6 @@ public partial class MainWindow
 {
     // ------------------------------------------------- comments
 
-    private static readonly (string Label, string Color)[] CommentColors =
-    [
-        ("Gelb", "#FFD60A"),
-        ("Grün", "#30D158"),
-        ("Orange", "#FF9F0A"),
-        ("Rot", "#FF453A"),
-        ("Blau", "#0A84FF"),
-        ("Violett", "#BF5AF2"),
-    ];
-
     /// <summary>Deletes all comments of the document after a confirmation.</summary>
     private async void OnDeleteAllCommentsClick(object? sender, RoutedEventArgs e)
     {
@@ -81,7 +71,7 @@ public partial class MainWindow
             menu.Items.Add(new Separator());
             menu.Items.Add(Item(Loc.T("Hervorheben"), async () => await MarkSelectionAsync(vm, page, AnnotationKind.Highlight)));
             menu.Items.Add(Item(Loc.T("Unterstreichen"), async () => await MarkSelectionAsync(vm, page, AnnotationKind.Underline)));
-            menu.Items.Add(Item(Loc.T("Durchstreichen"), async () => await MarkSelectionAsync(vm, page, AnnotationKind.StrikeOut)));
+            menu.Items.Add(Item(Loc.T("Durchstreichen"), async () => await MarkSelectionAsync(vm, page, AnnotationKind.Strikethrough)));
         }
         menu.ShowAt(overlay, true);
     }
@@ -184,7 +174,7 @@ public partial class MainWindow
         y = Math.Clamp(y, 0, Math.Max(0, 1 - heightShare));
         var spec = new Annotation(AnnotationKind.Image,
             [new InkPoint(x, y), new InkPoint(x + widthShare, y + heightShare)],
-            "#000000", 0, 1, null, FontSize: 12, Image: image);
+            "#000000", 0, 1, null, FontSize: 12, ImageData: image);
         if (!await vm.AddCommentAsync(pageIndex, spec))
         {
             return;
@@ -254,7 +244,7 @@ public partial class MainWindow
             PdfPageMarkService.AddWatermark);
 
     private async void OnPageNumbersClick(object? sender, RoutedEventArgs e) =>
-        await EditPageMarksAsync(PageMarkKind.PageNumbers, Loc.T("Seitenzahlen"),
+        await EditPageMarksAsync(PageMarkKind.PageNumber, Loc.T("Seitenzahlen"),
             (vm, has) => new PageNumberWindow(vm.Pages.Count, has).ShowDialog<PageMarkResult<PageNumberOptions>?>(this),
             PdfPageMarkService.AddPageNumbers);
 

@@ -29,8 +29,8 @@ public partial class PageNumberWindow : Window
         ("1, 2, 3", PageNumberStyle.Arabic),
         ("i, ii, iii", PageNumberStyle.RomanLower),
         ("I, II, III", PageNumberStyle.RomanUpper),
-        ("a, b, c", PageNumberStyle.AlphaLower),
-        ("A, B, C", PageNumberStyle.AlphaUpper),
+        ("a, b, c", PageNumberStyle.LetterLower),
+        ("A, B, C", PageNumberStyle.LetterUpper),
     ];
 
     private static readonly (string Name, StampPosition Position)[] Positions =
@@ -68,7 +68,7 @@ public partial class PageNumberWindow : Window
 
     /// <summary>Löst nur das Entfernen vorhandener Seitenzahlen aus.</summary>
     private void OnRemove(object? sender, RoutedEventArgs e)
-        => Close(new PageMarkResult<PageNumberOptions>(null, Remove: true));
+        => Close(new PageMarkResult<PageNumberOptions>(null, RemoveExisting: true));
 
     /// <summary>
     /// A null result means the dialog was cancelled.

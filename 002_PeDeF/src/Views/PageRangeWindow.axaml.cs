@@ -59,8 +59,7 @@ public partial class PageRangeWindow : Window
         2 => pages.Where(i => i % 2 == 1),
         _ => pages,
       };
-      pages = filtered;
-      var result = pages.ToList();
+      var result = filtered.ToList();
       // An empty selection reuses the FormatException path, so it is reported like bad input.
       if (result.Count == 0)
       {

@@ -151,7 +151,7 @@ public partial class PrintDialogWindow : Window
                 printer, Pages(), (int)(CopiesInput.Value ?? 1), CollateInput.IsChecked == true,
                 ReverseInput.IsChecked == true, GrayInput.IsChecked == true,
                 DuplexInput.IsChecked != true ? PrintSides.OneSided
-                    : ShortEdgeInput.IsChecked == true ? PrintSides.TwoSidedShortEdge : PrintSides.TwoSidedLongEdge,
+                    : ShortEdgeInput.IsChecked == true ? PrintSides.ShortEdge : PrintSides.LongEdge,
                 (PrintOrientation)Math.Max(0, OrientationBox.SelectedIndex),
                 PaperBox.SelectedItem as string,
                 // The poster scales the page and tiles it, whatever the scaling box says.

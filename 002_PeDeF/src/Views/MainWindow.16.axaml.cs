@@ -12,12 +12,10 @@ namespace PeDeF.Views
 {
     public partial class MainWindow : Avalonia.Controls.Window
     {
-        private partial class XamlClosure_2
-        {
-            public static object Build_15(System.IServiceProvider param)
+        /// <summary>Eine Zeile der Anhangliste (AttachmentInfo).</summary>
+        private Control BuildAttachmentRow()
             {
-                var context = CreateContext(param);
-                MainWindow owner = context.RootObject;
+                MainWindow owner = this;
 
                 var row = new Border();
                 row.Classes.Add("commentrow");
@@ -51,15 +49,16 @@ namespace PeDeF.Views
                 var buttons = new StackPanel { Orientation = Orientation.Horizontal };
                 panel.Children.Add(buttons);
 
-                buttons.Children.Add(CreateIconButton(context, "↗", "Öffnen", owner.OnAttachmentOpenClick));
-                buttons.Children.Add(CreateIconButton(context, "💾", "Speichern unter…", owner.OnAttachmentSaveClick));
-                buttons.Children.Add(CreateIconButton(context, "✎", "Beschreibung ändern", owner.OnAttachmentDescribeClick));
-                buttons.Children.Add(CreateIconButton(context, "🗑", "Löschen", owner.OnAttachmentDeleteClick));
+                buttons.Children.Add(CreateIconButton("↗", "Öffnen", owner.OnAttachmentOpenClick));
+                buttons.Children.Add(CreateIconButton("💾", "Speichern unter…", owner.OnAttachmentSaveClick));
+                buttons.Children.Add(CreateIconButton("✎", "Beschreibung ändern", owner.OnAttachmentDescribeClick));
+                buttons.Children.Add(CreateIconButton("🗑", "Löschen", owner.OnAttachmentDeleteClick));
 
                 return row;
             }
 
-            public static object Build_16(System.IServiceProvider param)
+        /// <summary>Eine Zeile der Signaturliste (SignatureItem).</summary>
+        private static Control BuildSignatureRow()
             {
                 var row = new Border();
                 row.Classes.Add("commentrow");
@@ -110,7 +109,7 @@ namespace PeDeF.Views
                 return row;
             }
 
-            private static Button CreateIconButton(System.IServiceProvider context, string glyph, string tipKey, EventHandler<RoutedEventArgs> onClick)
+            private static Button CreateIconButton(string glyph, string tipKey, EventHandler<RoutedEventArgs> onClick)
             {
                 var button = new Button
                 {
@@ -119,9 +118,8 @@ namespace PeDeF.Views
                 };
                 button.Classes.Add("icon");
                 button.AddHandler(Button.ClickEvent, onClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-                ToolTip.SetTip(button, new T(tipKey).ProvideValue(context));
+                ToolTip.SetTip(button, T.Get(tipKey));
                 return button;
             }
-        }
     }
 }
