@@ -67,8 +67,8 @@ public partial class MainWindow : Window
                 CornerRadius = new CornerRadius(5),
             };
             scope.Register("bg", bg);
-            bg.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-            bg.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+            bg.Bind(Border.BackgroundProperty, owner.GetObservable(TemplatedControl.BackgroundProperty));
+            bg.Bind(Decorator.PaddingProperty, owner.GetObservable(TemplatedControl.PaddingProperty));
 
             var panel = new StackPanel
             {
@@ -82,17 +82,17 @@ public partial class MainWindow : Window
                 FontSize = 19,
                 HorizontalAlignment = HorizontalAlignment.Center,
             };
-            title.Bind(TextBlock.TextProperty, new TemplateBinding(Control.TagProperty));
-            title.Bind(TextBlock.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+            title.Bind(TextBlock.TextProperty, owner.GetObservable(Control.TagProperty));
+            title.Bind(TextBlock.ForegroundProperty, owner.GetObservable(TemplatedControl.ForegroundProperty));
             panel.Children.Add(title);
 
             var content = new ContentPresenter
             {
                 HorizontalAlignment = HorizontalAlignment.Center,
             };
-            content.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+            content.Bind(ContentPresenter.ContentProperty, owner.GetObservable(ContentControl.ContentProperty));
             content.SetValue(Avalonia.Controls.Documents.TextElement.FontSizeProperty, 11d);
-            content.Bind(Avalonia.Controls.Documents.TextElement.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+            content.Bind(Avalonia.Controls.Documents.TextElement.ForegroundProperty, owner.GetObservable(TemplatedControl.ForegroundProperty));
             panel.Children.Add(content);
 
             return bg;
