@@ -69,7 +69,7 @@ public partial class MainWindow
         {
             menu.Items.Add(Item(Loc.T("Kopieren"), async () => await CopySelectedTextAsync(vm), "Strg+C"));
             menu.Items.Add(new Separator());
-            menu.Items.Add(Item(Loc.T("Hervorheben"), async () => await MarkSelectionAsync(vm, page, AnnotationKind.Highlight)));
+            menu.Items.Add(Item(Loc.T("Hervorheben"), async () => await MarkSelectionAsync(vm, page, AnnotationKind.AreaHighlight)));
             menu.Items.Add(Item(Loc.T("Unterstreichen"), async () => await MarkSelectionAsync(vm, page, AnnotationKind.Underline)));
             menu.Items.Add(Item(Loc.T("Durchstreichen"), async () => await MarkSelectionAsync(vm, page, AnnotationKind.Strikethrough)));
         }
@@ -95,20 +95,20 @@ public partial class MainWindow
 
     /// <summary>Turns the current text selection into a highlight, underline
     /// or strike-out comment carrying the selected text.</summary>
-    private static async Task MarkSelectionAsync(MainViewModel vm, PdfPageViewModel page, AnnotationKind kind)
+    internal static async Task MarkSelectionAsync(MainViewModel vm, PdfPageViewModel page, AnnotationKind kind)
     {
         if (page.TextSelection.Count == 0)
         {
             return;
         }
-        bool highlight = kind == AnnotationKind.Highlight;
+        bool highlight = kind == AnnotationKind.AreaHighlight;
         Color color = highlight ? vm.HighlightColor : vm.InkColor;
         List<InkPoint> points = page.TextSelection
             .SelectMany(r => new[] { new InkPoint(r.X, r.Y), new InkPoint(r.Right, r.Bottom) })
             .ToList();
         string text = vm.SelectedText.ReplaceLineEndings(" ");
         var spec = new Annotation(kind, points, $"#{color.R:X2}{color.G:X2}{color.B:X2}",
-            highlight ? 0 : 1.2, highlight ? 0.4 : 1, null, FontSize: 12);
+            highlight ? 0 : 1.2, highlight ? 0.4 : 1, highlight ? text : null, FontSize: 12);
         await vm.AddCommentAsync(page.Index, spec, text);
     }
 
