@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using PeDeF.Core;
 
@@ -41,5 +42,30 @@ public static class TestPdf
         var path = Path.Combine(Home, Guid.NewGuid().ToString("N") + "-" + name);
         File.WriteAllBytes(path, pdf);
         return path;
+    }
+
+    /// <summary>Adds a text field <paramref name="name"/> at the rectangle (points, from the top left) of page 0.</summary>
+    public static byte[] WithTextField(byte[] pdf, string name, double x, double y, double width, double height)
+    {
+        using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
+        var page = doc.Pages[0];
+        double pageHeight = page.Height.Point;
+        var field = new PdfDictionary(doc);
+        field.Elements.SetName("/Type", "/Annot");
+        field.Elements.SetName("/Subtype", "/Widget");
+        field.Elements.SetName("/FT", "/Tx");
+        field.Elements["/T"] = new PdfString(name);
+        field.Elements["/V"] = new PdfString("");
+        field.Elements["/Rect"] = new PdfArray(doc, new PdfReal(x), new PdfReal(pageHeight - y - height), new PdfReal(x + width), new PdfReal(pageHeight - y));
+        doc.Internals.AddObject(field);
+        field.Elements["/P"] = page.Reference;
+        page.Elements.GetArray("/Annots")?.Elements.Add(field.Reference!);
+        if (!page.Elements.ContainsKey("/Annots")) page.Elements["/Annots"] = new PdfArray(doc, field.Reference!);
+        var form = new PdfDictionary(doc);
+        form.Elements["/Fields"] = new PdfArray(doc, field.Reference!);
+        doc.Internals.Catalog.Elements["/AcroForm"] = form;
+        using var output = new MemoryStream();
+        doc.Save(output, false);
+        return output.ToArray();
     }
 }
