@@ -15,7 +15,8 @@ public static class TestPdf
     [ModuleInitializer]
     internal static void IsolateProfile()
     {
-        Directory.CreateDirectory(Home);
+        // The app data folder must exist, or .NET names none and the stores write beside the tests.
+        Directory.CreateDirectory(Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
     }
