@@ -76,8 +76,13 @@ public partial class MainWindow : Window
         if (e.Key == Key.Escape)
         {
             e.Handled = true;
-            // Stopping auto-scroll uses up the press, so a second Escape is needed to leave
-            // fullscreen.
+            // Stopping read-aloud or auto-scroll uses up the press, so a second Escape is needed
+            // to leave fullscreen.
+            if (OperatingSystem.IsWindows() && _speech is { IsSpeaking: true })
+            {
+                _speech.Stop();
+                return;
+            }
             if (StopAutoScroll()) return;
             if (WindowState == WindowState.FullScreen)
                 WindowState = WindowState.Normal;
