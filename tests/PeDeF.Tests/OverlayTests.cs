@@ -95,8 +95,8 @@ public class OverlayTests
     [AvaloniaFact]
     public async Task ClickOnAFormFieldRaisesFormFieldClicked()
     {
-        var (window, vm) = await TestApp.OpenAsync(TestPdf.WithTextField(Pdf, "Name", 100, 200, 200, 30));
-        await TestApp.Until(() => vm.Pages[0].FormAreas.Count == 1);
+        var (window, vm) = await TestApp.OpenAsync(TestPdf.WithForm(Pdf));
+        await TestApp.Until(() => vm.Pages[0].FormAreas.Count == 5);
         FormArea? clicked = null;
         void Record(AnnotationOverlay _, FormArea area) => clicked = area;
         AnnotationOverlay.FormFieldClicked += Record;

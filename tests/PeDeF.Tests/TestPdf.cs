@@ -45,25 +45,78 @@ public static class TestPdf
         return path;
     }
 
-    /// <summary>Adds a text field <paramref name="name"/> at the rectangle (points, from the top left) of page 0.</summary>
-    public static byte[] WithTextField(byte[] pdf, string name, double x, double y, double width, double height)
+    /// <summary>
+    /// Adds a form to page 0: text field "Name" (100,200 200×30 pt from the top left), check box
+    /// "Zustimmung" (100,250), combo box "Land" with DE/AT (100,300) and radio group "Farbe" with
+    /// Rot/Blau (100,350 and 140,350).
+    /// </summary>
+    public static byte[] WithForm(byte[] pdf)
     {
         using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
         var page = doc.Pages[0];
-        double pageHeight = page.Height.Point;
-        var field = new PdfDictionary(doc);
-        field.Elements.SetName("/Type", "/Annot");
-        field.Elements.SetName("/Subtype", "/Widget");
-        field.Elements.SetName("/FT", "/Tx");
-        field.Elements["/T"] = new PdfString(name);
-        field.Elements["/V"] = new PdfString("");
-        field.Elements["/Rect"] = new PdfArray(doc, new PdfReal(x), new PdfReal(pageHeight - y - height), new PdfReal(x + width), new PdfReal(pageHeight - y));
-        doc.Internals.AddObject(field);
-        field.Elements["/P"] = page.Reference;
-        page.Elements.GetArray("/Annots")?.Elements.Add(field.Reference!);
-        if (!page.Elements.ContainsKey("/Annots")) page.Elements["/Annots"] = new PdfArray(doc, field.Reference!);
+        var annots = new PdfArray(doc);
+        page.Elements["/Annots"] = annots;
+        var fields = new PdfArray(doc);
+        PdfDictionary Widget(double x, double y, double w, double h, PdfDictionary? parent = null)
+        {
+            var widget = new PdfDictionary(doc);
+            widget.Elements.SetName("/Type", "/Annot");
+            widget.Elements.SetName("/Subtype", "/Widget");
+            widget.Elements["/Rect"] = new PdfArray(doc, new PdfReal(x), new PdfReal(page.Height.Point - y - h), new PdfReal(x + w), new PdfReal(page.Height.Point - y));
+            doc.Internals.AddObject(widget);
+            widget.Elements["/P"] = page.Reference;
+            annots.Elements.Add(widget.Reference!);
+            if (parent is null) fields.Elements.Add(widget.Reference!);
+            else widget.Elements["/Parent"] = parent.Reference;
+            return widget;
+        }
+        PdfDictionary States(string on)
+        {
+            var states = new PdfDictionary(doc);
+            foreach (var name in new[] { on, "Off" })
+            {
+                var stream = new PdfDictionary(doc);
+                stream.Elements.SetName("/Type", "/XObject");
+                stream.Elements.SetName("/Subtype", "/Form");
+                stream.Elements["/BBox"] = new PdfArray(doc, new PdfReal(0), new PdfReal(0), new PdfReal(20), new PdfReal(20));
+                stream.CreateStream(System.Text.Encoding.ASCII.GetBytes(name == "Off" ? "" : "0 0 20 20 re f"));
+                doc.Internals.AddObject(stream);
+                states.Elements["/" + name] = stream.Reference;
+            }
+            var ap = new PdfDictionary(doc);
+            ap.Elements["/N"] = states;
+            return ap;
+        }
+        var text = Widget(100, 200, 200, 30);
+        text.Elements.SetName("/FT", "/Tx");
+        text.Elements["/T"] = new PdfString("Name");
+        var check = Widget(100, 250, 20, 20);
+        check.Elements.SetName("/FT", "/Btn");
+        check.Elements["/T"] = new PdfString("Zustimmung");
+        check.Elements["/AP"] = States("Yes");
+        check.Elements.SetName("/AS", "/Off");
+        var combo = Widget(100, 300, 150, 20);
+        combo.Elements.SetName("/FT", "/Ch");
+        combo.Elements.SetInteger("/Ff", 1 << 17);
+        combo.Elements["/T"] = new PdfString("Land");
+        combo.Elements["/Opt"] = new PdfArray(doc, new PdfString("DE"), new PdfString("AT"));
+        var radio = new PdfDictionary(doc);
+        doc.Internals.AddObject(radio);
+        radio.Elements.SetName("/FT", "/Btn");
+        radio.Elements.SetInteger("/Ff", 1 << 15);
+        radio.Elements["/T"] = new PdfString("Farbe");
+        var kids = new PdfArray(doc);
+        foreach (var (option, x) in new[] { ("Rot", 100.0), ("Blau", 140.0) })
+        {
+            var kid = Widget(x, 350, 20, 20, radio);
+            kid.Elements["/AP"] = States(option);
+            kid.Elements.SetName("/AS", "/Off");
+            kids.Elements.Add(kid.Reference!);
+        }
+        radio.Elements["/Kids"] = kids;
+        fields.Elements.Add(radio.Reference!);
         var form = new PdfDictionary(doc);
-        form.Elements["/Fields"] = new PdfArray(doc, field.Reference!);
+        form.Elements["/Fields"] = fields;
         doc.Internals.Catalog.Elements["/AcroForm"] = form;
         using var output = new MemoryStream();
         doc.Save(output, false);
