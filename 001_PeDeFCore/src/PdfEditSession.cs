@@ -652,14 +652,15 @@ public sealed class PdfEditSession
             Loc.T("Bitte unter Schützen → „Passwort“ den Schutz neu festlegen oder ihn entfernen, dann speichern."));
     }
 
-    /// <summary>Seitengrößen in Punkt.</summary>
+    /// <summary>Seitengrößen in Punkt, wie die Seiten angezeigt werden (Drehung und CropBox berücksichtigt).</summary>
     public IReadOnlyList<(double Width, double Height)> PageSizes()
     {
         using var doc = LoadDocument(_current, null, PdfDocumentOpenMode.Import);
         var sizes = new List<(double, double)>(doc.PageCount);
         for (int i = 0; i < doc.PageCount; i++)
         {
-            sizes.Add((doc.Pages[i].Width.Point, doc.Pages[i].Height.Point));
+            var space = PageSpace.Of(doc.Pages[i]);
+            sizes.Add((space.VisualWidth, space.VisualHeight));
         }
         return sizes;
     }
