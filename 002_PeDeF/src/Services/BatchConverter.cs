@@ -63,10 +63,13 @@ internal static class BatchConverter
                         target == "png" ? ImageExportFormat.Png : ImageExportFormat.Jpeg, 200);
                     return outputFolder;
                 case "pptx":
-                    await ViaOfficeAsync(input, "pptx:Impress MS PowerPoint 2007 XML", "draw_pdf_import", output, work);
+                    await ViaOfficeAsync(input, "pptx:Impress MS PowerPoint 2007 XML", "impress_pdf_import", output, work);
                     break;
                 case "txt":
-                    await ViaOfficeAsync(input, "txt:Text", null!, output, work);
+                    await File.WriteAllTextAsync(output, new PdfTextService().ExtractText(File.ReadAllBytes(input)));
+                    break;
+                case "html":
+                    await ViaOfficeAsync(input, "html:XHTML Writer File:UTF8", "writer_pdf_import", output, work);
                     break;
                 default:
                     await ViaOfficeAsync(input, target, "writer_pdf_import", output, work);

@@ -154,14 +154,14 @@ public partial class MainWindow : Window
         => await ExportViaOfficeAsync("word", "docx", "docx", Loc.T("Word-Dokument"));
 
     private async void OnExportHtmlClick(object? sender, RoutedEventArgs e)
-        => await ExportViaOfficeAsync("html", "html", "html", Loc.T("HTML-Datei"));
+        => await ExportViaOfficeAsync("html", "html:XHTML Writer File:UTF8", "html", Loc.T("HTML-Datei"));
 
     private async void OnExportRtfClick(object? sender, RoutedEventArgs e)
         => await ExportViaOfficeAsync("rtf", "rtf", "rtf", Loc.T("RTF-Dokument"));
 
     private async void OnExportPptClick(object? sender, RoutedEventArgs e)
         => await ExportViaOfficeAsync(Loc.T("praesentation"), "pptx:Impress MS PowerPoint 2007 XML",
-            "pptx", Loc.T("PowerPoint-Präsentation"), inputFilter: "draw_pdf_import");
+            "pptx", Loc.T("PowerPoint-Präsentation"), inputFilter: "impress_pdf_import");
 
     /// <summary>Wandelt den aktuellen Stand des PDFs per LibreOffice in das Zielformat
     /// und speichert das Ergebnis am gewählten Ziel.</summary>
@@ -337,10 +337,9 @@ public partial class MainWindow : Window
                 var work = CreatePrivateWorkDir();
                 try
                 {
-                    var pdf = WriteTemp(work, session.CurrentBytes);
-                    var outDir = Path.Combine(work, "out");
-                    var produced = await office.ConvertAsync(pdf, "txt:Text", outDir);
-                    File.Move(produced, target, overwrite: true);
+                    // LibreOffice's text filter drops the text frames of an imported PDF, so the text
+                    // is read from the PDF itself.
+                    await File.WriteAllTextAsync(target, new PdfTextService().ExtractText(session.CurrentBytes));
                 }
                 finally
                 {
