@@ -576,6 +576,9 @@ public partial class MainWindow : Window
             _shell.Active?.ReportError(PeDeF.Core.Loc.T("Einstellungen konnten nicht dauerhaft gespeichert werden."));
     }
 
+    private void OnSettingsSaveFailed()
+        => _shell.Active?.ReportError(PeDeF.Core.Loc.T("Einstellungen konnten nicht dauerhaft gespeichert werden."));
+
     private async void OnLicenseClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is MainViewModel vm)

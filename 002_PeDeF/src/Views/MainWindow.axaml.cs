@@ -81,6 +81,9 @@ public partial class MainWindow : Window
         // Unterschriftsfeld aufziehen.
         AnnotationOverlay.SignatureFieldDrawn += OnSignatureFieldDrawn;
 
+        // Einstellungen, die nicht gespeichert werden konnten, in der Statusleiste melden.
+        AppState.Current.SettingsSaveFailed += OnSettingsSaveFailed;
+
         // Reiterleiste: sie bindet an die Sitzung, nicht an den aktiven Reiter – den Kontext
         // explizit setzen, sonst sind die Reiter leer.
         var tabStrip = this.FindControl<Control>("TabStripRoot");
@@ -241,6 +244,7 @@ public partial class MainWindow : Window
         AnnotationOverlay.FormFieldClicked -= OnFormFieldClicked;
         AnnotationOverlay.LinkClicked -= OnLinkClicked;
         AnnotationOverlay.SignatureFieldDrawn -= OnSignatureFieldDrawn;
+        AppState.Current.SettingsSaveFailed -= OnSettingsSaveFailed;
         // Stops the auto-scroll timer so it no longer ticks after the window is gone.
         StopAutoScroll();
         base.OnClosed(e);
