@@ -6,6 +6,8 @@ using PeDeF.ViewModels;
 using PeDeF.Views;
 
 [assembly: AvaloniaTestApplication(typeof(PeDeF.Tests.TestApp))]
+// The app cleans up stale conversion folders at its start, so tests that convert must not run beside it.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PeDeF.Tests;
 
