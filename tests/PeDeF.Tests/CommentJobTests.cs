@@ -211,6 +211,21 @@ public class CommentJobTests
         => Assert.Equal(expected, PdfPageMarkService.FormatNumber(number, style));
 
     [AvaloniaFact]
+    public async Task J27_ACapturedRegionIsRenderedAndItsTextRecognised()
+    {
+        var (window, vm) = await TestApp.OpenAsync(Pdf);
+        var area = new Rect(0.1, 0.08, 0.6, 0.06);
+
+        var png = await (Task<byte[]?>)typeof(MainWindow).GetMethod("RenderRegionAsync", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(null, [vm, vm.Pages[0], area])!;
+        using var ocr = new TesseractOcrEngine("deu+eng");
+
+        Assert.Contains(ocr.Recognize(png!), w => w.Text == "Umsatz");
+        Assert.Equal("Vertrag über Umsatz", Assert.Single(PdfTextService.GroupIntoLines(vm.WordsIn(0, area))).Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task J28_RedactionBurnsInTheAreaAndLeavesOtherPages()
     {
         var vm = await LoadAsync();

@@ -47,6 +47,17 @@ public class ConvertJobTests
         Assert.Contains("Kosten", Entry(xlsx, "xl/sharedStrings.xml"));
     }
 
+    [Fact]
+    public void StaleConversionFoldersAreCleanedUp()
+    {
+        var stale = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), OfficeConversionService.WorkDirPrefix + Guid.NewGuid().ToString("N")));
+        File.WriteAllText(Path.Combine(stale.FullName, "rest.pdf"), "x");
+
+        OfficeConversionService.CleanupStaleDirectories();
+
+        Assert.False(stale.Exists && Directory.Exists(stale.FullName));
+    }
+
     [Theory]
     [InlineData("Umsatz  4711\nKosten\t12", "Umsatz,4711\r\nKosten,12\r\n")]
     [InlineData("=SUMME(A1)  \"zitiert\", ja", "'=SUMME(A1),\"\"\"zitiert\"\", ja\"\r\n")]

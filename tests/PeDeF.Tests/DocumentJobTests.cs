@@ -49,6 +49,18 @@ public class DocumentJobTests
         Assert.True(await vm.LoadPdfAsync(path, "richtig", false));
     }
 
+    [Fact]
+    public void J1_TheLaunchOpensTheFirstExistingLocalPdf()
+    {
+        var existing = TestPdf.Save(TwoPages);
+        var link = Path.Combine(TestPdf.Home, Guid.NewGuid() + "-link.pdf");
+        File.CreateSymbolicLink(link, existing);
+        var first = typeof(App).GetMethod("FirstPdfArgument", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+
+        Assert.Equal(existing, first.Invoke(null, [new[] { "--debug", "fehlt.pdf", "notiz.txt", existing, TestPdf.Save(TwoPages) }]));
+        Assert.Equal(existing, first.Invoke(null, [new[] { link }]));
+    }
+
     [AvaloniaFact]
     public async Task J2_NewBlankGivesOnePage()
     {
