@@ -22,6 +22,15 @@ public class DocumentJobTests
         return vm;
     }
 
+    private static string Encrypted(string password)
+    {
+        var session = PdfEditSession.CreateBlank();
+        session.SetPassword(password);
+        var path = Path.Combine(TestPdf.Home, Guid.NewGuid() + ".pdf");
+        session.SaveCopy(path);
+        return path;
+    }
+
     [AvaloniaFact]
     public async Task J1_OpeningTheSameFileTwiceActivatesItsTab()
     {
@@ -38,10 +47,7 @@ public class DocumentJobTests
     [AvaloniaFact]
     public async Task J1_AWrongPasswordIsRefused()
     {
-        var session = PdfEditSession.CreateBlank();
-        session.SetPassword("richtig");
-        var path = Path.Combine(TestPdf.Home, Guid.NewGuid() + ".pdf");
-        session.SaveCopy(path);
+        var path = Encrypted("richtig");
         var vm = new MainViewModel();
 
         Assert.False(await vm.LoadPdfAsync(path, "falsch", false));
@@ -134,10 +140,7 @@ public class DocumentJobTests
     [AvaloniaFact]
     public async Task J6_APasswordOpenedFileIsNotRemembered()
     {
-        var session = PdfEditSession.CreateBlank();
-        session.SetPassword("geheim");
-        var path = Path.Combine(TestPdf.Home, Guid.NewGuid() + ".pdf");
-        session.SaveCopy(path);
+        var path = Encrypted("geheim");
 
         Assert.True(await new MainViewModel().LoadPdfAsync(path, "geheim", true));
         Assert.DoesNotContain(AppState.Current.RecentFiles, r => r.Path == path);
