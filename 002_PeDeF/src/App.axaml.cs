@@ -17,8 +17,9 @@ public class App : Application
 
    public override void OnFrameworkInitializationCompleted()
    {
-      // left behind by an earlier run that was never reaped
-      _ = Task.Run(OfficeConversionService.CleanupStaleDirectories);
+      // left behind by an earlier run that was never reaped; done before any window can start a
+      // conversion, whose fresh work folders it would otherwise delete
+      OfficeConversionService.CleanupStaleDirectories();
 
       ApplyTheme(AppState.Current.Settings.Theme);
 
