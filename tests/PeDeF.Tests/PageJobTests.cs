@@ -104,11 +104,13 @@ public class PageJobTests
         var png = Path.Combine(TestPdf.Home, Guid.NewGuid() + ".png");
         File.WriteAllBytes(png, await new PdfRenderService().RenderPageBytesAsync(Five, 2, dpi: 30));
         var other = TestPdf.Save(TestPdf.Make([("X1", 100, 100)]));
+        var rtf = Path.Combine(TestPdf.Home, Guid.NewGuid() + ".rtf");
+        File.WriteAllText(rtf, @"{\rtf1\ansi Brief\par}");
 
-        await Call(window, "InsertFilesAsync", vm, new List<string> { other, png }, 1);
+        await Call(window, "InsertFilesAsync", vm, new List<string> { other, png, rtf }, 1);
         Assert.True(await vm.EditAsync(s => s.InsertBlankPage(0)));
 
-        Assert.Equal(["", "S1", "X1", "", "S2"], Order(vm.Session!.CurrentBytes));
+        Assert.Equal(["", "S1", "X1", "", "Brief", "S2"], Order(vm.Session!.CurrentBytes));
         window.Close();
     }
 
