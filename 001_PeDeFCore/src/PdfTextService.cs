@@ -48,7 +48,7 @@ public sealed class PdfTextService
             if (x < found.X || x > found.X + found.Width || y < found.Y || y > found.Y + found.Height) continue;
             // Die Schriftgröße der Zeile: die häufigste Buchstabengröße in ihrem Kasten.
             var sizes = page.Letters
-                .Where(l => line.Any(w => Contains(w, space.ToNormalized(l.GlyphRectangle.Centroid.X, l.GlyphRectangle.Centroid.Y))))
+                .Where(l => line.Any(w => Contains(w, space.ToNormalized(l.BoundingBox.Centroid.X, l.BoundingBox.Centroid.Y))))
                 .Select(l => Math.Round(l.PointSize, 1))
                 .ToList();
             double size = sizes.Count == 0 ? 0 : sizes.GroupBy(s => s).OrderByDescending(g => g.Count()).First().Key;
