@@ -19,8 +19,6 @@ public sealed class FormFillWindow : Window
     private readonly Dictionary<string, CheckBox> _checks = new();
     private readonly Dictionary<string, ComboBox> _choices = new();
 
-    public FormFillWindow() : this([]) { }
-
     public FormFillWindow(IReadOnlyList<FormField> fields)
     {
         Title = Loc.T("Formular ausfüllen");
