@@ -16,7 +16,7 @@ public sealed class DigitalIdStore
 
     /// <summary>Der Standard-Ablageort unter dem Benutzerprofil – ohne besondere Rechte beschreibbar.</summary>
     public static DigitalIdStore Default() => new(
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeDeF", "certificates"));
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PeDeF", "certificates"));
 
     /// <summary>Alle digitalen IDs – ungültige Einträge und ohnehin fehlende Dateien werden ausgelassen.</summary>
     public IReadOnlyList<DigitalId> List()

@@ -99,7 +99,7 @@ public sealed class AppSettingsService
     /// On Linux this is $XDG_CONFIG_HOME/PeDeF/settings.json, or ~/.config/PeDeF/settings.json.
     /// </summary>
     public static AppSettingsService Default() =>
-        new(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeDeF"), "settings.json"));
+        new(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PeDeF"), "settings.json"));
 
     /// <summary>Load the record; any read/parse failure yields a fresh default with the recent history switched off.</summary>
     public AppSettings Load()

@@ -15,7 +15,7 @@ public sealed class RecentFilesService
     public RecentFilesService(string storePath) => _storePath = storePath;
 
     public static RecentFilesService Default() => new(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeDeF", "recent.json"));
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PeDeF", "recent.json"));
 
     public IReadOnlyList<RecentFile> Load()
     {

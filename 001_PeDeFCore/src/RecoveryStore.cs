@@ -21,7 +21,7 @@ public sealed class RecoveryStore
 
     /// <summary>Der übliche Ordner im Nutzerbereich.</summary>
     public static RecoveryStore Default() => new(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeDeF", "recovery"));
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PeDeF", "recovery"));
 
     /// <summary>Wo die Datei der Kopie liegt (zum Prüfen, ob noch etwas geblieben ist).</summary>
     public string FileOf(RecoveryEntry entry) => FileOf(entry.Id);

@@ -10,7 +10,7 @@ public sealed class SignatureStore
     public SignatureStore(string directory) => _directory = directory;
 
     public static SignatureStore Default() => new(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeDeF", "signatures"));
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PeDeF", "signatures"));
 
     public IReadOnlyList<string> List()
     {

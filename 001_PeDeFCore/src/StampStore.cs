@@ -10,7 +10,7 @@ public sealed class StampStore
     public StampStore(string directory) => _directory = directory;
 
     public static StampStore Default() => new(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeDeF", "stamps"));
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PeDeF", "stamps"));
 
     /// <summary>
     /// The folder also holds the image PNGs. Only *.png counts as an image, so this file never

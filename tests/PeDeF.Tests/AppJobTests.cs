@@ -30,6 +30,29 @@ public class AppJobTests
         Assert.Equal(new AppSettings().Theme, fallback.Theme);
     }
 
+    /// <summary>A fresh profile without its config folder: the stores make it instead of writing beside the program.</summary>
+    [Fact]
+    public void J54_StoresSaveUnderTheConfigFolderEvenBeforeItExists()
+    {
+        var config = Path.Combine(TestPdf.Home, Guid.NewGuid().ToString("N"), ".config");
+        var before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try
+        {
+            Assert.True(AppSettingsService.Default().Save(new AppSettings()));
+            RecentFilesService.Default().Add(TestPdf.Save(TestPdf.Make([])));
+            StampStore.Default().AddText(new TextStamp("GEPRÜFT", "#C00000"));
+
+            Assert.True(File.Exists(Path.Combine(config, "PeDeF", "settings.json")));
+            Assert.True(File.Exists(Path.Combine(config, "PeDeF", "recent.json")));
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(config, "PeDeF", "stamps")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before);
+        }
+    }
+
     [AvaloniaFact]
     public void J54_AnUnwritableProfileIsReportedInTheStatusBar()
     {

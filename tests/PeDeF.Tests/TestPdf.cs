@@ -15,8 +15,7 @@ public static class TestPdf
     [ModuleInitializer]
     internal static void IsolateProfile()
     {
-        // The app data folder must exist, or .NET names none and the stores write beside the tests.
-        Directory.CreateDirectory(Path.Combine(Home, ".config"));
+        Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
     }

@@ -11,7 +11,7 @@ public sealed class LicenseStore
     public LicenseStore(string path) => _path = path;
 
     public static LicenseStore Default() => new(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeDeF", "license.key"));
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PeDeF", "license.key"));
 
     /// <summary>Der gespeicherte Schlüssel, oder null, wenn keiner gespeichert oder lesbar ist.</summary>
     public string? Load()
