@@ -59,8 +59,9 @@ internal sealed class Program
          // false result.
          pipe.Connect(timeout: 2_000);
          using var writer = new StreamWriter(pipe);
+         // The running window resolves names against its own folder, so each goes over in full.
          foreach (var arg in args)
-            writer.WriteLine(arg);
+            writer.WriteLine(Path.GetFullPath(arg));
          return true;
       }
       catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException)

@@ -45,6 +45,20 @@ public class DocumentJobTests
     }
 
     [AvaloniaFact]
+    public async Task J1_AFailedOpenLeavesItsErrorInTheActiveTab()
+    {
+        var window = new MainWindow();
+        window.Show();
+        await window.OpenPathAsync(TestPdf.Save("kein PDF"u8.ToArray(), "kaputt.pdf"));
+
+        var active = (MainViewModel)window.DataContext!;
+        Assert.True(active.IsStartTab);
+        Assert.True(active.StatusIsError);
+        Assert.StartsWith("Konnte nicht geöffnet werden:", active.StatusMessage);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task J1_AWrongPasswordIsRefused()
     {
         var path = Encrypted("richtig");

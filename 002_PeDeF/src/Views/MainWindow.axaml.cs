@@ -280,9 +280,13 @@ public partial class MainWindow : Window
         var vm = _shell.NewTab();
         ActivateCurrentTab();
         bool ok;
-        // An exception counts as a failed load and removes the tab; nothing is reported here.
-        try { ok = await load(vm); } catch { ok = false; }
-        if (!ok) _shell.CloseTab(vm);
+        // An exception counts as a failed load and removes the tab.
+        try { ok = await load(vm); }
+        catch (Exception ex) { ok = false; vm.ReportError(Loc.F($"Konnte nicht geöffnet werden: {ex.Message}")); }
+        if (ok) return;
+        _shell.CloseTab(vm);
+        // The loader's message goes to the tab that is shown once the failed one is gone.
+        if (vm.StatusMessage != null) _shell.Active?.ReportError(vm.StatusMessage);
     }
 
     /// <summary>
