@@ -209,6 +209,30 @@ public class DocumentJobTests
     }
 
     [AvaloniaFact]
+    public async Task J10_SingleViewHoldsTheCurrentPageAfterALoadAndAnEdit()
+    {
+        var settings = AppState.Current.Settings;
+        var before = settings.DefaultViewMode;
+        settings.DefaultViewMode = "Single";
+        try
+        {
+            var (window, vm) = await TestApp.OpenAsync(TestPdf.Make([], [], []));
+            var list = window.FindControl<ItemsControl>("PageList")!;
+            Assert.Same(vm.Pages[0], Assert.Single(list.ItemsSource!.Cast<object>()));
+
+            vm.GoToPage(2);
+            Assert.True(await vm.EditAsync(s => s.RotatePages([2], 90)));
+
+            Assert.Same(vm.Pages[2], Assert.Single(list.ItemsSource!.Cast<object>()));
+            window.Close();
+        }
+        finally
+        {
+            settings.DefaultViewMode = before;
+        }
+    }
+
+    [AvaloniaFact]
     public async Task J11_ZoomRelaysThePages()
     {
         var vm = await LoadAsync(TwoPages);
@@ -249,19 +273,19 @@ public class DocumentJobTests
     }
 
     [AvaloniaFact]
-    public async Task J14_TheSlideShowReturnsThePageShownLast()
+    public async Task J14_TheSlideShowsLastPageBecomesTheCurrentPage()
     {
-        var vm = await LoadAsync(TwoPages);
-        var show = new PresentationWindow(vm.Pages.Select(p => p.Image!).ToList(), 0);
-        var owner = new MainWindow();
-        owner.Show();
-        var result = show.ShowDialog<int?>(owner);
+        var (window, vm) = await TestApp.OpenAsync(TestPdf.Make([], [], []));
+        vm.ViewMode = PageViewMode.Single;
+        WindowsOnlyJobTests.Click(window, "OnSlideShowClick");
+        var show = Assert.IsType<PresentationWindow>(Assert.Single(window.OwnedWindows));
 
-        show.KeyPressQwerty(Avalonia.Input.PhysicalKey.ArrowRight, Avalonia.Input.RawInputModifiers.None);
+        show.KeyPressQwerty(Avalonia.Input.PhysicalKey.End, Avalonia.Input.RawInputModifiers.None);
         show.KeyPressQwerty(Avalonia.Input.PhysicalKey.Escape, Avalonia.Input.RawInputModifiers.None);
 
-        Assert.Equal(1, await result);
-        owner.Close();
+        await TestApp.Until(() => vm.CurrentPageIndex == 2);
+        Assert.Same(vm.Pages[2], Assert.Single(window.FindControl<ItemsControl>("PageList")!.ItemsSource!.Cast<object>()));
+        window.Close();
     }
 
     [AvaloniaFact]
@@ -287,5 +311,21 @@ public class DocumentJobTests
 
         var entry = Assert.Single(vm.Outline);
         Assert.Equal(("Ende", 1), (entry.Title, entry.PageIndex));
+    }
+
+    [AvaloniaFact]
+    public async Task J16_ThePanelFollowsUndoAndPageEdits()
+    {
+        var vm = await LoadAsync(TestPdf.Make([], [], []));
+        foreach (var (page, title) in new[] { (0, "Eins"), (1, "Zwei"), (2, "Drei") })
+            Assert.True(await vm.EditBookmarkAsync(s => s.AddBookmark(page, title)));
+
+        Assert.True(await vm.EditBookmarkAsync(s => s.DeleteBookmark(vm.IndexOfOutline(vm.Outline[1]))));
+        await vm.UndoAsync();
+        Assert.True(await vm.EditBookmarkAsync(s => s.DeleteBookmark(vm.IndexOfOutline(vm.Outline[2]))));
+        Assert.Equal(["Eins", "Zwei"], vm.Outline.Select(o => o.Title));
+
+        Assert.True(await vm.EditAsync(s => s.DeletePages([0])));
+        Assert.Contains(vm.Outline, o => (o.Title, o.PageIndex) == ("Zwei", 0));
     }
 }

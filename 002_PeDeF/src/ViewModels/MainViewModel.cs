@@ -1063,6 +1063,7 @@ public partial class MainViewModel : ViewModelBase
             RebuildPages(rendered);
             SyncSessionState();
             await RefreshCommentsAsync();
+            await LoadOutlineAsync(session.CurrentBytes);
             return true;
         }
         catch (Exception ex)
@@ -1142,6 +1143,7 @@ public partial class MainViewModel : ViewModelBase
             RebuildPages(await RenderAllAsync(session));
             SyncSessionState();
             await RefreshCommentsAsync();
+            await LoadOutlineAsync(session.CurrentBytes);
         }
         catch (Exception ex)
         {
@@ -1364,6 +1366,8 @@ public partial class MainViewModel : ViewModelBase
         _matches = [];
         _currentMatch = -1;
         SearchStatus = null;
+        // Single view shows one page model, which the window takes anew from the rebuilt list.
+        OnPropertyChanged(nameof(Pages));
     }
 
     private static Bitmap ToBitmap(byte[] png)

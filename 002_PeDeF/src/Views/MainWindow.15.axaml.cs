@@ -150,7 +150,7 @@ public partial class MainWindow : Window
         if (pages.Count != vm.Pages.Count) return;
         // The page shown last becomes the current page.
         var last = await new PresentationWindow(pages, vm.CurrentPageIndex).ShowDialog<int?>(this);
-        if (last is { } index) ScrollToPage(index);
+        if (last is { } index) vm.GoToPage(index);
     }
 
     /// <summary>Scrollt den Betrachter gleichmäßig nach unten; Tag = Geschwindigkeit.</summary>

@@ -559,7 +559,7 @@ public partial class MainWindow : Window
             // have been laid out.
             Dispatcher.UIThread.Post(ReapplyFit, DispatcherPriority.Loaded);
         }
-        else if (e.PropertyName == "CurrentPageIndex" && vm.IsSingleView)
+        else if (e.PropertyName is "CurrentPageIndex" or "Pages" && vm.IsSingleView)
         {
             ApplyViewMode();
         }

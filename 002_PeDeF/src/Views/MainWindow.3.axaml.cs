@@ -137,6 +137,12 @@ public partial class MainWindow : Window
     {
         if (this.FindControl<ItemsControl>("PageList") is not { } list) return;
         if (this.FindControl<ScrollViewer>("ViewerScroll") is not { } scroll) return;
+        // Single view holds only the current page, which is shown from its top.
+        if (DataContext is MainViewModel { IsSingleView: true })
+        {
+            scroll.Offset = new Vector(scroll.Offset.X, 0);
+            return;
+        }
         // Returns without scrolling when the page container is not realized, for example when it
         // is virtualized out of view.
         if (list.ContainerFromIndex(index) is not { } container) return;
