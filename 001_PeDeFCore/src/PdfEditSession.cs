@@ -511,7 +511,7 @@ public sealed class PdfEditSession
     }
 
     /// <summary>Seiten beschneiden (T8-A29): setzt CropBox und MediaBox.
-    /// Die Kanten sind Anteile (0–1) der Seitengröße, gemessen von links
+    /// Die Kanten sind Anteile (0–1) der angezeigten Seite, gemessen von links
     /// bzw. von oben.</summary>
     public void CropPages(IReadOnlyList<int> pageIndices, double left, double top, double right, double bottom)
     {
@@ -521,14 +521,9 @@ public sealed class PdfEditSession
             {
                 RequirePage(doc, index);
                 PdfPage page = doc.Pages[index];
-                // Example: a 600 x 800 pt page with top 0.1 and bottom 0.9 gives a box with Y from
-                // 80 to 720.
-                double width = page.Width.Point;
-                double height = page.Height.Point;
-                double paintLeft = width * left;
-                double paintRight = width * right;
-                double paintBottom = height * (1 - bottom);
-                double paintTop = height * (1 - top);  // „oben" ist die obere Kante der Sichtung, PDF zählt Y von unten
+                // PageSpace maps the shown page through the current box's origin and /Rotate, so a
+                // second crop or a crop of a turned page cuts where it was marked.
+                var (paintLeft, paintBottom, paintRight, paintTop) = PageSpace.Of(page).ToUserRect(left, top, right - left, bottom - top);
                 var box = new PdfRectangle(new XPoint(paintLeft, paintBottom), new XPoint(paintRight, paintTop));
                 page.CropBox = box;
                 page.MediaBox = box;

@@ -59,7 +59,7 @@ public static class PdfObjectService
         double currentHeight = maxY - minY;
         // a picture that is flat in either direction, or whose placement cannot be inverted,
         // cannot be mapped onto a new rectangle
-        if (currentWidth <= 0 || currentHeight <= 0 || image.Placement.Inverse() is not { } inverse)
+        if (currentWidth <= 0 || currentHeight <= 0 || image.Placement.Inverse() is null)
         {
             throw new InvalidOperationException(Loc.T("Dieses Bild lässt sich nicht verschieben."));
         }
@@ -71,20 +71,16 @@ public static class PdfObjectService
 
         // maps the current bounding box onto the target rectangle in user space
         Matrix local = new(sx, 0, 0, sy, tx0 - minX * sx, ty0 - minY * sy);
-        // the matrix to concatenate before the draw so that the picture ends up in the target rectangle
-        Matrix composite = Matrix.Multiply(Matrix.Multiply(image.Placement, local), inverse);
+        // the picture's new placement in user space
+        Matrix placement = Matrix.Multiply(image.Placement, local);
 
-        // the draw is wrapped as "q composite cm ... Q" so the extra matrix applies to this one
-        // draw only and the graphics state after it is unchanged for the rest of the stream
-        CSequence q = ContentReader.ReadContent(Encoding.ASCII.GetBytes("q " + composite.ToOperands() + " cm"));
-        CSequence rq = ContentReader.ReadContent(Encoding.ASCII.GetBytes("Q"));
-        // Q is inserted after the draw first, so the draw's position stays valid for the two
-        // inserts before it; q[1] then q[0] at the same position leaves q ahead of cm
-        image.Sequence.Insert(image.Position + 1, rq[0]);
-        image.Sequence.Insert(image.Position, q[1]);
-        image.Sequence.Insert(image.Position, q[0]);
-
+        // the draw leaves its place, and with it any clip around it there, and is drawn again on
+        // top of the page: the page's own content is wrapped in "q ... Q", so the new draw starts
+        // from the page's initial state, where its placement is plain user space
+        image.Sequence.RemoveAt(image.Position);
         Write(image);
+        page.Contents.PrependContent().CreateStream(Encoding.ASCII.GetBytes("q\n"));
+        page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes("Q\nq " + placement.ToOperands() + " cm " + image.Name + " Do Q\n"));
         return Save(doc);
     }
 

@@ -14,11 +14,23 @@ public sealed class PdfResizeService
         // rejected first.
         if (widthPt <= 0 || heightPt <= 0 || !double.IsFinite(widthPt) || !double.IsFinite(heightPt))
             throw new ArgumentOutOfRangeException(nameof(widthPt), Loc.T("Zielgröße muss positiv und endlich sein."));
-        // A first, short-lived open only counts the pages.
+        // A first, short-lived open counts the pages and takes their /Rotate off: PDFsharp would
+        // draw a turned page upright, so each new page is turned as its source was instead.
         int pageCount = 0;
+        var rotations = new List<int>();
         using (var input = new MemoryStream(source, writable: false))
-        using (var doc = PdfReader.Open(input, PdfDocumentOpenMode.Import))
+        using (var doc = PdfReader.Open(input, PdfDocumentOpenMode.Modify))
+        {
             pageCount = doc.PageCount;
+            foreach (var sourcePage in doc.Pages)
+            {
+                rotations.Add(sourcePage.Elements.GetInteger("/Rotate"));
+                sourcePage.Elements.Remove("/Rotate");
+            }
+            using var unturned = new MemoryStream();
+            doc.Save(unturned, false);
+            source = unturned.ToArray();
+        }
         // Die Quell-Streams der Importseiten bleiben bis nach dem Speichern offen.
         var sourceStreams = new List<MemoryStream>(pageCount);
         try
@@ -40,6 +52,7 @@ public sealed class PdfResizeService
                 var page = target.AddPage();
                 page.Width = XUnit.FromPoint(widthPt);
                 page.Height = XUnit.FromPoint(heightPt);
+                if (rotations[i] != 0) page.Elements.SetInteger("/Rotate", rotations[i]);
 
                 using var gfx = XGraphics.FromPdfPage(page);
                 // The smaller factor keeps the aspect ratio, so the page fits inside the target,

@@ -1,4 +1,3 @@
-using PdfSharp.Pdf.IO;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
@@ -26,8 +25,8 @@ public sealed class PdfTextService
     public IReadOnlyList<TextWord> GetWords(byte[] pdf, int pageIndex)
     {
         using var document = UglyToad.PdfPig.PdfDocument.Open(pdf);
-        var spaces = PageSpaces(pdf);
-        return WordsOf(document.GetPage(pageIndex + 1), spaces[pageIndex]);
+        var page = document.GetPage(pageIndex + 1);
+        return WordsOf(page, Shown(page));
     }
 
     /// <summary>
@@ -40,8 +39,8 @@ public sealed class PdfTextService
     public TextLine? FindLineAt(byte[] pdf, int pageIndex, double x, double y)
     {
         using var document = UglyToad.PdfPig.PdfDocument.Open(pdf);
-        var space = PageSpaces(pdf)[pageIndex];
         var page = document.GetPage(pageIndex + 1);
+        var space = Shown(page);
         foreach (var line in Group(WordsOf(page, space)))
         {
             var found = ToLine(line);
@@ -63,10 +62,9 @@ public sealed class PdfTextService
         var matches = new List<TextMatch>();
         if (string.IsNullOrWhiteSpace(query)) return matches;
         using var document = UglyToad.PdfPig.PdfDocument.Open(pdf);
-        var spaces = PageSpaces(pdf);
         for (int i = 0; i < document.NumberOfPages; i++)
         {
-            foreach (var line in Group(WordsOf(document.GetPage(i + 1), spaces[i])))
+            foreach (var line in Group(WordsOf(document.GetPage(i + 1))))
             {
                 // Zeilentext mit dem Anfang jedes Wortes darin, um Treffer auf Wörter abzubilden.
                 var starts = new List<int>();
@@ -118,10 +116,9 @@ public sealed class PdfTextService
     {
         var text = new System.Text.StringBuilder();
         using var document = UglyToad.PdfPig.PdfDocument.Open(pdf);
-        var spaces = PageSpaces(pdf);
         for (int i = 0; i < document.NumberOfPages; i++)
         {
-            foreach (var line in Group(WordsOf(document.GetPage(i + 1), spaces[i])))
+            foreach (var line in Group(WordsOf(document.GetPage(i + 1))))
             {
                 for (int w = 0; w < line.Count; w++)
                 {
@@ -140,11 +137,13 @@ public sealed class PdfTextService
         return text.ToString();
     }
 
-    private static IReadOnlyList<PageSpace> PageSpaces(byte[] pdf)
-    {
-        using var document = PdfReader.Open(new MemoryStream(pdf, writable: false), PdfDocumentOpenMode.Import);
-        return document.Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(PageSpace.Of).ToList();
-    }
+    /// <summary>
+    /// PdfPig already places letters on the page as shown: turned by /Rotate, measured from the
+    /// visible box's lower left corner, within the shown width and height.
+    /// </summary>
+    private static PageSpace Shown(Page page) => new(0, 0, page.Width, page.Height, 0);
+
+    private static List<TextWord> WordsOf(Page page) => WordsOf(page, Shown(page));
 
     private static List<TextWord> WordsOf(Page page, PageSpace space)
     {

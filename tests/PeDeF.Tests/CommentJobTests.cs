@@ -135,12 +135,17 @@ public class CommentJobTests
     }
 
     [AvaloniaFact]
-    public async Task J23_AnEmbeddedImageIsMovedAndDeleted()
+    public async Task J23_AnEmbeddedImageIsMovedOutOfItsClipAndDeleted()
     {
-        var png = await new PdfRenderService().RenderPageBytesAsync(Pdf, 0, dpi: 20);
+        using var black = new SkiaSharp.SKBitmap(10, 10);
+        black.Erase(SkiaSharp.SKColors.Black);
+        var png = black.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray();
         using var doc = PdfReader.Open(new MemoryStream(Pdf), PdfDocumentOpenMode.Modify);
         using (var gfx = XGraphics.FromPdfPage(doc.Pages[0]))
+        {
+            gfx.IntersectClip(new XRect(90, 290, 120, 160));
             gfx.DrawImage(XImage.FromStream(new MemoryStream(png)), 100, 300, 100, 140);
+        }
         var withImage = new MemoryStream();
         doc.Save(withImage, false);
         var vm = await LoadAsync(withImage.ToArray());
@@ -151,6 +156,8 @@ public class CommentJobTests
         Assert.True(await vm.MoveObjectAsync(image, new Rect(0.5, 0.5, image.Width, image.Height)));
         var moved = Assert.Single(PdfObjectService.ListImages(vm.Session!.CurrentBytes));
         Assert.Equal(0.5, moved.X, 2);
+        using (var page = TestPdf.Render(vm.Session.CurrentBytes, 0))
+            Assert.Equal(SkiaSharp.SKColors.Black, page.GetPixel(page.Width / 2 + 20, page.Height / 2 + 20));
         Assert.True(await vm.DeleteObjectAsync(moved));
         Assert.Empty(PdfObjectService.ListImages(vm.Session.CurrentBytes));
     }

@@ -127,6 +127,30 @@ public class PageJobTests
         Assert.All(vm.Pages, p => Assert.Equal(0.5 * 595.28, p.WidthPt, 0));
     }
 
+    /// <summary>Marks a crop frame on page 0 around its first word, <paramref name="margin"/> wider, and applies it.</summary>
+    private static async Task CropAroundFirstWordAsync(MainViewModel vm, double margin)
+    {
+        var word = new PdfTextService().GetWords(vm.Session!.CurrentBytes, 0)[0];
+        var box = new AnnotationData { Kind = AnnotationKind.Crop };
+        box.Points.AddRange([new Point(word.X - margin, word.Y - margin), new Point(word.X + word.Width + margin, word.Y + word.Height + margin)]);
+        vm.Pages[0].Annotations.Add(box);
+        Assert.True(await vm.ApplyCropAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task J42_ASecondCropAndACropOfATurnedPageKeepTheMarkedText()
+    {
+        var twice = await LoadAsync(TestPdf.Make([("S1", 100, 100)]));
+        await CropAroundFirstWordAsync(twice, 0.3);
+        await CropAroundFirstWordAsync(twice, 0.05);
+        var turned = await LoadAsync(TestPdf.Make([("S1", 100, 100)]));
+        Assert.True(await turned.EditAsync(s => s.RotatePages([0], 90)));
+        await CropAroundFirstWordAsync(turned, 0.05);
+
+        TestPdf.AssertTextOnPage(twice.Session!.CurrentBytes, 0);
+        TestPdf.AssertTextOnPage(turned.Session!.CurrentBytes, 0);
+    }
+
     [AvaloniaFact]
     public async Task J43_PagesAreResizedToA3()
     {
@@ -136,6 +160,19 @@ public class PageJobTests
 
         Assert.All(vm.Session!.PageSizes(), size => Assert.Equal(PageSize.A3, (Math.Round(size.Width, 2), Math.Round(size.Height, 2))));
         Assert.Equal(["S1", "S2", "S3", "S4", "S5"], Order(vm.Session.CurrentBytes));
+    }
+
+    [AvaloniaFact]
+    public async Task J43_ATurnedPageKeepsItsTextAndOrientation()
+    {
+        var vm = await LoadAsync(TestPdf.Make([("S1", 100, 100)]));
+        Assert.True(await vm.EditAsync(s => s.RotatePages([0], 90)));
+
+        Assert.True(await vm.EditAsync(s => s.ReplaceContent(new PdfResizeService().ResizeAll(s.CurrentBytes, PageSize.A4.Width, PageSize.A4.Height))));
+
+        var (width, height) = vm.Session!.PageSizes()[0];
+        Assert.True(width > height);
+        TestPdf.AssertTextOnPage(vm.Session.CurrentBytes, 0);
     }
 
     [AvaloniaFact]

@@ -37,6 +37,18 @@ public static class TestPdf
         return output.ToArray();
     }
 
+    /// <summary>A page as PDFium draws it, one pixel a point.</summary>
+    public static SkiaSharp.SKBitmap Render(byte[] pdf, int page)
+        => SkiaSharp.SKBitmap.Decode(new PdfRenderService().RenderPageBytesAsync(pdf, page, dpi: 72).GetAwaiter().GetResult());
+
+    /// <summary>Page <paramref name="page"/> has text, all of it within the page as shown (0..1 both ways).</summary>
+    public static void AssertTextOnPage(byte[] pdf, int page)
+    {
+        var words = new PdfTextService().GetWords(pdf, page);
+        Assert.NotEmpty(words);
+        Assert.All(words, w => Assert.True(w.X >= 0 && w.Y >= 0 && w.X + w.Width <= 1 && w.Y + w.Height <= 1, w.ToString()));
+    }
+
     public static string Save(byte[] pdf, string name = "test.pdf")
     {
         var path = Path.Combine(Home, Guid.NewGuid().ToString("N") + "-" + name);
