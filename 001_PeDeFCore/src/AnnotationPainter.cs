@@ -251,15 +251,20 @@ internal static class AnnotationPainter
         var frame = new XRect(box.X + line, box.Y + line, box.Width - 2 * line, box.Height - 2 * line);
         gfx.DrawRoundedRectangle(new XPen(color, line), frame, new XSize(line * 3, line * 3));
         if (string.IsNullOrEmpty(annotation.Text)) return;
-        // The label starts at 55% of the frame height: a 44 pt frame gives a 24.2 pt font.
-        double size = frame.Height * 0.55;
+        // DrawString ignores line breaks, so each line of the label gets a row of its own; the rows
+        // share the frame's height, one under another.
+        var rows = annotation.Text.Split('\n');
+        double rowHeight = frame.Height / rows.Length;
+        // The label starts at 55% of the row height: a 44 pt frame of one row gives a 24.2 pt font.
+        double size = rowHeight * 0.55;
         var face = new XFont("LiberationSans", size, XFontStyleEx.Bold);
-        double measured = gfx.MeasureString(annotation.Text, face).Width;
+        double measured = rows.Max(row => gfx.MeasureString(row, face).Width);
         double fit = frame.Width - 4 * line; // a margin of two stroke widths each side
         // The font shrinks in proportion to fit, never below 4 pt. Measured 100 against a fit of
         // 80 turns 24.2 pt into 19.36 pt. The measured > 0 test keeps the division defined.
         if (measured > fit && measured > 0) face = new XFont("LiberationSans", Math.Max(4, size * fit / measured), XFontStyleEx.Bold);
-        gfx.DrawString(annotation.Text, face, new XSolidBrush(color), frame, XStringFormats.Center);
+        for (int i = 0; i < rows.Length; i++)
+            gfx.DrawString(rows[i], face, new XSolidBrush(color), new XRect(frame.X, frame.Y + i * rowHeight, frame.Width, rowHeight), XStringFormats.Center);
     }
 
     /// <summary>

@@ -1,5 +1,9 @@
+using System.Text;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.Content;
+using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
 
 namespace PeDeF.Core;
@@ -56,8 +60,8 @@ public sealed class PdfOcrService
 
     /// <summary>
     /// draws every recognized word into the page, with a font size matching the height of
-    /// the recognized bounding box. the brush is fully transparent, so nothing that is already
-    /// visible on the page is covered or altered. this is a plain-text layer only
+    /// the recognized bounding box. the text is drawn invisibly (text render mode 3), so nothing
+    /// that is already visible on the page is covered or altered. this is a plain-text layer only
     /// </summary>
     private static void AddTextLayer(PdfPage page, IReadOnlyList<OcrWord> words)
     {
@@ -68,21 +72,37 @@ public sealed class PdfOcrService
 
         double width = page.Width.Point;
         double height = page.Height.Point;
-        // alpha 0 makes the text invisible while still leaving real text in the content stream
-        // that can be searched and selected
         XSolidBrush brush = new(XColor.FromArgb(0, 0, 0, 0));
 
-        using XGraphics gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
-        foreach (OcrWord word in words)
+        using (XGraphics gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append))
         {
-            // word coordinates are fractions of the page, so the height fraction times the page
-            // height gives the size in points; the minimum of 1 keeps a zero-height word drawable
-            double size = Math.Max(word.Height * height, 1);
-            XFont font = new("LiberationSans", size);
-            // the baseline goes at the bottom edge of the word box, because DrawString places text
-            // on its baseline
-            gfx.DrawString(word.Text, font, brush, word.X * width, (word.Y + word.Height) * height);
+            foreach (OcrWord word in words)
+            {
+                // word coordinates are fractions of the page, so the height fraction times the page
+                // height gives the size in points; the minimum of 1 keeps a zero-height word drawable
+                double size = Math.Max(word.Height * height, 1);
+                XFont font = new("LiberationSans", size);
+                // the baseline goes at the bottom edge of the word box, because DrawString places text
+                // on its baseline
+                gfx.DrawString(word.Text, font, brush, word.X * width, (word.Y + word.Height) * height);
+            }
         }
+
+        // PDFsharp writes a brush with alpha 0 as plain black, so each text object of the new layer
+        // gets text render mode 3: neither filled nor stroked, yet real text that can be searched
+        // and selected
+        PdfDictionary layer = (PdfDictionary)((PdfReference)page.Contents.Elements[^1]).Value;
+        CSequence sequence = ContentReader.ReadContent(layer.Stream.UnfilteredValue);
+        for (int i = sequence.Count - 1; i >= 0; i--)
+        {
+            if (sequence[i] is COperator { Name: "BT" })
+            {
+                sequence.Insert(i + 1, ContentReader.ReadContent(Encoding.ASCII.GetBytes("3 Tr"))[0]);
+            }
+        }
+        layer.Stream.Value = sequence.ToContent();
+        layer.Elements.Remove("/Filter");
+        layer.Elements.Remove("/DecodeParms");
     }
 
     /// <summary>

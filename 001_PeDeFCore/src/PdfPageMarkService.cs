@@ -213,6 +213,11 @@ public static class PdfPageMarkService
                 gs.Elements.SetReal("/CA", Math.Clamp(imageOpacity, 0, 1));
                 ext.Elements[gsName] = gs;
                 gsPrefix = gsName + " gs ";
+                // As a transparency group the mark is painted as a whole at this opacity; else its
+                // own drawing sets the opacity back (ca 1).
+                var group = new PdfDictionary(doc);
+                group.Elements.SetName("/S", "/Transparency");
+                appearance.Elements["/Group"] = group;
             }
 
             // Seite zuerst luftdicht einpacken: was der vorhandene Inhalt an

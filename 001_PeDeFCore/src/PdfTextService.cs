@@ -118,15 +118,17 @@ public sealed class PdfTextService
         using var document = UglyToad.PdfPig.PdfDocument.Open(pdf);
         for (int i = 0; i < document.NumberOfPages; i++)
         {
-            foreach (var line in Group(WordsOf(document.GetPage(i + 1))))
+            var page = document.GetPage(i + 1);
+            foreach (var line in Group(WordsOf(page)))
             {
                 for (int w = 0; w < line.Count; w++)
                 {
                     if (w > 0)
                     {
-                        // Mehr als eine Zeichenhöhe Abstand gilt als Spaltengrenze.
-                        double gap = line[w].X - (line[w - 1].X + line[w - 1].Width);
-                        text.Append(gap > Math.Max(line[w].Height, line[w - 1].Height) ? '\t' : ' ');
+                        // Mehr als eine Zeichenhöhe Abstand gilt als Spaltengrenze; beides in Punkten,
+                        // denn die Lagen sind Anteile der Seitenbreite bzw. -höhe.
+                        double gap = (line[w].X - (line[w - 1].X + line[w - 1].Width)) * page.Width;
+                        text.Append(gap > Math.Max(line[w].Height, line[w - 1].Height) * page.Height ? '\t' : ' ');
                     }
                     text.Append(line[w].Text);
                 }

@@ -91,7 +91,7 @@ public class CommentJobTests
     public async Task J21_AnArmedStampIsPlacedByTheNextClick()
     {
         var (window, vm) = await TestApp.OpenAsync(Pdf);
-        vm.PendingStamp = ("GEPRÜFT", "#16A34A");
+        vm.PendingStamp = ("GEPRÜFT\nAbt. QS\n15.12.2026", "#16A34A");
         vm.ActiveTool = AnnotationTool.Stamp;
         var overlay = window.GetVisualDescendants().OfType<AnnotationOverlay>().First(o => o.Interactive);
         var at = overlay.TranslatePoint(new Point(overlay.Bounds.Width * 0.5, overlay.Bounds.Height * 0.2), window)!.Value;
@@ -100,7 +100,10 @@ public class CommentJobTests
         window.MouseUp(at, MouseButton.Left);
         await TestApp.Until(() => vm.Comments.Count == 1 && !vm.IsLoading);
 
-        Assert.Equal(("GEPRÜFT", AnnotationKind.Stamp), (vm.Comments[0].Info.Shape.Text, vm.Comments[0].Info.Shape.Kind));
+        Assert.Equal(AnnotationKind.Stamp, vm.Comments[0].Info.Shape.Kind);
+        // Flattened, the stamp's three lines read back one under another.
+        Assert.True(await vm.FlattenAsync(null!, includeFormFields: false));
+        Assert.Contains("GEPRÜFT\nAbt. QS\n15.12.2026\n", new PdfTextService().ExtractText(vm.Session!.CurrentBytes));
         window.Close();
     }
 
@@ -206,6 +209,19 @@ public class CommentJobTests
         var removed = PdfPageMarkService.Remove(marked, PageMarkKind.Watermark);
         Assert.False(PdfPageMarkService.Has(removed, PageMarkKind.Watermark));
         Assert.Equal(service.ExtractText(Pdf), service.ExtractText(removed));
+    }
+
+    [Fact]
+    public void J26_TextShowsThroughAnImageWatermarkAtLowOpacity()
+    {
+        using var white = new SkiaSharp.SKBitmap(10, 10);
+        white.Erase(SkiaSharp.SKColors.White);
+        var centre = TestPdf.Make([("Mitte", 260, 425)]);
+
+        var marked = PdfPageMarkService.AddWatermark(centre, new WatermarkOptions(Image: white.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray(), ImageScale: 1));
+
+        using var page = TestPdf.Render(marked, 0);
+        Assert.Contains(page.Pixels, p => p.Red < 100);
     }
 
     [Theory]

@@ -1,6 +1,8 @@
 using System.IO.Compression;
 using System.Reflection;
 using Avalonia.Headless.XUnit;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf.IO;
 using PeDeF.Core;
 using PeDeF.Services;
 using PeDeF.Views;
@@ -31,6 +33,22 @@ public class ConvertJobTests
         Assert.Contains("Umsatz", File.ReadAllText(await BatchConverter.ConvertAsync(input, "html", folder)));
         Assert.Contains("Umsatz", File.ReadAllText(await BatchConverter.ConvertAsync(input, "xml", folder)));
         Assert.Contains("Umsatz\t4711", File.ReadAllText(await BatchConverter.ConvertAsync(input, "txt", folder)));
+    }
+
+    [Fact]
+    public void J47_J48_AFixedWidthLineKeepsItsSpacesAndAColumnGapIsATab()
+    {
+        using var doc = PdfReader.Open(new MemoryStream(TestPdf.Make([])), PdfDocumentOpenMode.Modify);
+        using (var gfx = XGraphics.FromPdfPage(doc.Pages[0]))
+        {
+            var mono = new XFont("LiberationMono", 12);
+            gfx.DrawString("Menge Preis Summe", mono, XBrushes.Black, 72, 100);
+            gfx.DrawString("4711", mono, XBrushes.Black, 400, 100);
+        }
+        using var pdf = new MemoryStream();
+        doc.Save(pdf, false);
+
+        Assert.Contains("Menge Preis Summe\t4711", new PdfTextService().ExtractText(pdf.ToArray()));
     }
 
     [Fact]
@@ -111,6 +129,10 @@ public class ConvertJobTests
 
         var hit = Assert.Single(new PdfTextService().Search(File.ReadAllBytes(target), "Rechnung"));
         Assert.InRange(hit.Y, 0.1, 0.2);
+        // The text layer is invisible: the page renders as the scan did.
+        using var before = TestPdf.Render(File.ReadAllBytes(scan), 0);
+        using var after = TestPdf.Render(File.ReadAllBytes(target), 0);
+        Assert.Equal(before.Pixels.Count(p => p.Red < 128), after.Pixels.Count(p => p.Red < 128));
     }
 
     [Fact]
