@@ -98,10 +98,11 @@ public class AppJobTests
                      .Where(f => (f.EndsWith(".cs") || f.EndsWith(".axaml")) && f.Contains("src") && !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")))
         {
             var text = File.ReadAllText(file);
-            var keys = Regex.Matches(text, @"\b(?:Loc\.T|T\.Get|new T|Translate|Uebersetzt|TabMenuEintrag)\(\s*""((?:[^""\\]|\\.)+)""")
+            var keys = Regex.Matches(text, @"\b(?:Loc\.T|T\.Get|new T|T|Translate|Uebersetzt|TabMenuEintrag)\(\s*""((?:[^""\\]|\\.)+)""")
                 .Select(m => Regex.Unescape(m.Groups[1].Value))
-                .Concat(Regex.Matches(text, @"\{(?:l|loc):T\s+'([^']+)'\s*\}").Select(m => m.Groups[1].Value))
-                .Concat(Regex.Matches(text, @"\bLoc\.F\(\s*\$""((?:[^""\\{]|\\.|\{[^""{}]*\})+)""\)").Select(m => Format(m.Groups[1].Value)));
+                // {l:T 'Schlüssel'}, {loc:T Schlüssel}, {lang:T …} and {l:Localize …}, quoted or not.
+                .Concat(Regex.Matches(text, @"\{(?:l|loc|lang):(?:T|Localize)\s+(?:'([^']+)'|([^'}][^}]*?))\s*\}").Select(m => m.Groups[1].Value + m.Groups[2].Value))
+                .Concat(Regex.Matches(text, @"\b(?:Loc\.)?F\(\s*\$""((?:[^""\\{]|\\.|\{[^""{}]*\})+)""\)").Select(m => Format(m.Groups[1].Value)));
             missing.AddRange(keys.Where(k => Loc.Translate(k, "en") == k && !Regex.IsMatch(k, @"^[^\p{L}]*$|^(Text|Name|Normal|Sepia|Marker|Ellipse|Hand|Design|Feedback|Screenshot|PDF-Version)$")));
         }
         Assert.Empty(missing.Distinct());
