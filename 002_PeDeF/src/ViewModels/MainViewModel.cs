@@ -734,7 +734,7 @@ public partial class MainViewModel : ViewModelBase
             var (w, h) = BlankPageSize();
             var session = await Task.Run(() => PdfEditSession.CreateBlank(w, h));
             await ShowSessionAsync(session);
-            DocumentName = "Neu.pdf";
+            DocumentName = Loc.T("Neu") + ".pdf";
             IsDirty = true;                     // noch nicht gespeichert
             return true;
         }

@@ -67,7 +67,7 @@ public partial class MainWindow
         }
         else if (overlay.DataContext is PdfPageViewModel page)
         {
-            menu.Items.Add(Item(Loc.T("Kopieren"), async () => await CopySelectedTextAsync(vm), "Strg+C"));
+            menu.Items.Add(Item(Loc.T("Kopieren"), async () => await CopySelectedTextAsync(vm), Loc.T("Strg+C")));
             menu.Items.Add(new Separator());
             menu.Items.Add(Item(Loc.T("Hervorheben"), async () => await MarkSelectionAsync(vm, page, AnnotationKind.AreaHighlight)));
             menu.Items.Add(Item(Loc.T("Unterstreichen"), async () => await MarkSelectionAsync(vm, page, AnnotationKind.Underline)));
