@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using PdfSharp.Pdf.IO;
 using PeDeF.Core;
 using PeDeF.ViewModels;
@@ -277,13 +278,16 @@ public class DocumentJobTests
     {
         var (window, vm) = await TestApp.OpenAsync(TestPdf.Make([], [], []));
         vm.ViewMode = PageViewMode.Single;
-        WindowsOnlyJobTests.Click(window, "OnSlideShowClick");
+        // Started from the ribbon: its button keeps the main window's keyboard focus.
+        var ribbonButton = window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Präsentation");
+        Assert.True(ribbonButton.Focus());
+        WindowsOnlyJobTests.Click(window, "OnSlideShowClick", ribbonButton);
         var show = Assert.IsType<PresentationWindow>(Assert.Single(window.OwnedWindows));
 
         show.KeyPressQwerty(Avalonia.Input.PhysicalKey.End, Avalonia.Input.RawInputModifiers.None);
         show.KeyPressQwerty(Avalonia.Input.PhysicalKey.Escape, Avalonia.Input.RawInputModifiers.None);
 
-        await TestApp.Until(() => vm.CurrentPageIndex == 2);
+        await TestApp.Until(() => vm.CurrentPageIndex == 2 && !show.IsVisible);
         Assert.Same(vm.Pages[2], Assert.Single(window.FindControl<ItemsControl>("PageList")!.ItemsSource!.Cast<object>()));
         window.Close();
     }

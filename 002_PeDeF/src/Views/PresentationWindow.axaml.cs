@@ -29,6 +29,8 @@ public partial class PresentationWindow : Window
         // is below min; e.g. 5 pages and startIndex 9 gives index 4.
         _index = Math.Clamp(startIndex, 0, Math.Max(0, pages.Count - 1));
         Show(_index);
+        // Takes the keys even while a button of the main window still holds the keyboard focus.
+        Opened += (_, _) => Focus();
     }
 
     private void Show(int index)
