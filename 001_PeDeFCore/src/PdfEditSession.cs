@@ -266,14 +266,32 @@ public sealed class PdfEditSession
         }
         Apply(doc =>
         {
+            var gone = new HashSet<PdfSharp.Pdf.Advanced.PdfReference>();
             // Deleting from the highest index down keeps the lower indices valid while pages are
             // removed.
             foreach (int index in pageIndices.Distinct().OrderByDescending(i => i))
             {
                 RequirePage(doc, index);
+                if (doc.Pages[index].Reference is { } page) gone.Add(page);
                 doc.Pages.RemoveAt(index);
             }
+            RemoveBookmarksOf(doc.Outlines, gone);
         });
+    }
+
+    /// <summary>Lesezeichen gelöschter Seiten fallen mit weg; ihre Unterpunkte rücken an ihre Stelle.</summary>
+    private static void RemoveBookmarksOf(PdfOutlineCollection outlines, HashSet<PdfSharp.Pdf.Advanced.PdfReference> gone)
+    {
+        for (int i = outlines.Count - 1; i >= 0; i--)
+        {
+            var node = outlines[i];
+            RemoveBookmarksOf(node.Outlines, gone);
+            if (node.DestinationPage?.Reference is not { } page || !gone.Contains(page)) continue;
+            var children = node.Outlines.ToList();
+            node.Outlines.Clear();
+            outlines.RemoveAt(i);
+            for (int c = 0; c < children.Count; c++) outlines.Insert(i + c, children[c]);
+        }
     }
 
     /// <summary>Seite von <paramref name="fromIndex"/> nach

@@ -331,5 +331,8 @@ public class DocumentJobTests
 
         Assert.True(await vm.EditAsync(s => s.DeletePages([0])));
         Assert.Contains(vm.Outline, o => (o.Title, o.PageIndex) == ("Zwei", 0));
+        // The rows after a deleted page's bookmark still name their own entries.
+        Assert.True(await vm.EditBookmarkAsync(s => s.DeleteBookmark(vm.IndexOfOutline(vm.Outline.Single(o => o.Title == "Zwei")))));
+        Assert.Empty(vm.Outline);
     }
 }
