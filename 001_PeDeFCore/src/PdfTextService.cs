@@ -1,6 +1,7 @@
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.WordExtractor;
 
 namespace PeDeF.Core;
 
@@ -119,16 +120,17 @@ public sealed class PdfTextService
         for (int i = 0; i < document.NumberOfPages; i++)
         {
             var page = document.GetPage(i + 1);
-            foreach (var line in Group(WordsOf(page)))
+            var sizes = new Dictionary<TextWord, double>();
+            foreach (var line in Group(WordsOf(page, Shown(page), sizes)))
             {
                 for (int w = 0; w < line.Count; w++)
                 {
                     if (w > 0)
                     {
-                        // Mehr als eine Zeichenhöhe Abstand gilt als Spaltengrenze; beides in Punkten,
-                        // denn die Lagen sind Anteile der Seitenbreite bzw. -höhe.
+                        // Mehr als eine Schriftgröße Abstand gilt als Spaltengrenze, ein Leerzeichen ist
+                        // schmaler; beides in Punkten, denn die Lagen sind Anteile der Seitenbreite.
                         double gap = (line[w].X - (line[w - 1].X + line[w - 1].Width)) * page.Width;
-                        text.Append(gap > Math.Max(line[w].Height, line[w - 1].Height) * page.Height ? '\t' : ' ');
+                        text.Append(gap > Math.Max(sizes[line[w]], sizes[line[w - 1]]) ? '\t' : ' ');
                     }
                     text.Append(line[w].Text);
                 }
@@ -147,15 +149,18 @@ public sealed class PdfTextService
 
     private static List<TextWord> WordsOf(Page page) => WordsOf(page, Shown(page));
 
-    private static List<TextWord> WordsOf(Page page, PageSpace space)
+    /// <param name="sizes">Nimmt, wenn angegeben, die Schriftgröße jedes Wortes in Punkten auf.</param>
+    private static List<TextWord> WordsOf(Page page, PageSpace space, Dictionary<TextWord, double>? sizes = null)
     {
         var words = new List<TextWord>();
-        foreach (Word word in page.GetWords())
+        // The nearest-neighbour extractor keeps words whole that run sideways on a turned page.
+        foreach (Word word in page.GetWords(NearestNeighbourWordExtractor.Instance))
         {
             if (string.IsNullOrWhiteSpace(word.Text)) continue;
             PdfRectangle box = word.BoundingBox;
             var (x, y, w, h) = space.ToNormalizedRect(box.Left, box.Bottom, box.Right, box.Top);
             words.Add(new TextWord(word.Text, x, y, w, h));
+            if (sizes != null) sizes[words[^1]] = word.Letters.Max(l => l.PointSize);
         }
         return words;
     }

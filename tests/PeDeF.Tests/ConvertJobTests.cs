@@ -44,11 +44,15 @@ public class ConvertJobTests
             var mono = new XFont("LiberationMono", 12);
             gfx.DrawString("Menge Preis Summe", mono, XBrushes.Black, 72, 100);
             gfx.DrawString("4711", mono, XBrushes.Black, 400, 100);
+            // A space is wider than "now" and "or" are high.
+            gfx.DrawString("42 EUR now or never", mono, XBrushes.Black, 72, 130);
         }
         using var pdf = new MemoryStream();
         doc.Save(pdf, false);
 
-        Assert.Contains("Menge Preis Summe\t4711", new PdfTextService().ExtractText(pdf.ToArray()));
+        var text = new PdfTextService().ExtractText(pdf.ToArray());
+        Assert.Contains("Menge Preis Summe\t4711", text);
+        Assert.Contains("42 EUR now or never\n", text);
     }
 
     [Fact]

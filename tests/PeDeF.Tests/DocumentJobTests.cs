@@ -304,6 +304,13 @@ public class DocumentJobTests
         Assert.Single(vm.Pages[0].SearchHighlights);
         vm.NextMatch();
         Assert.Equal(1, vm.CurrentPageIndex);
+
+        // On a page turned in the program the line runs down the page, at 742 of 842 pt across from 100 of 595 pt down.
+        Assert.True(await vm.EditAsync(s => s.RotatePages([1], 90)));
+        var hit = Assert.Single(new PdfTextService().Search(vm.Session!.CurrentBytes, "Zweite"));
+        Assert.Equal(1, hit.PageIndex);
+        Assert.InRange(hit.X, 0.86, 0.89);
+        Assert.InRange(hit.Y, 0.16, 0.18);
     }
 
     [AvaloniaFact]
