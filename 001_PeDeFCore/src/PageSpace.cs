@@ -1,3 +1,4 @@
+using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 
 namespace PeDeF.Core;
@@ -96,6 +97,21 @@ public readonly record struct PageSpace(
             270 => (1 - (dyFromBottom / Height), 1 - (dx / Width)),
             _ => (dx / Width, 1 - (dyFromBottom / Height)),
         };
+    }
+
+    /// <summary>
+    /// Matrix for an <see cref="XGraphics"/> of the page, which measures down from
+    /// <paramref name="graphicsHeight"/> (the page's height) and ignores <c>/Rotate</c> and the box
+    /// origin: after it, the graphics draws in points of the rendered page (top left, turned with it).
+    /// </summary>
+    public XMatrix ToGraphics(double graphicsHeight)
+    {
+        // Where the origin and one point along each axis of the rendered page land in user space;
+        // the graphics' y runs down, so its differences change sign.
+        var (ox, oy) = ToUser(0, 0);
+        var (xx, xy) = ToUser(1 / VisualWidth, 0);
+        var (yx, yy) = ToUser(0, 1 / VisualHeight);
+        return new XMatrix(xx - ox, oy - xy, yx - ox, oy - yy, ox, graphicsHeight - oy);
     }
 
     /// <summary>

@@ -70,12 +70,16 @@ public sealed class PdfOcrService
             return;
         }
 
-        double width = page.Width.Point;
-        double height = page.Height.Point;
+        // the words were recognized on the page as shown, so they are drawn in its points (top
+        // left, turned with the page)
+        var space = PageSpace.Of(page);
+        double width = space.VisualWidth;
+        double height = space.VisualHeight;
         XSolidBrush brush = new(XColor.FromArgb(0, 0, 0, 0));
 
         using (XGraphics gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append))
         {
+            gfx.MultiplyTransform(space.ToGraphics(page.Height.Point));
             foreach (OcrWord word in words)
             {
                 // word coordinates are fractions of the page, so the height fraction times the page

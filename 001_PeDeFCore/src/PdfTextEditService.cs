@@ -35,20 +35,19 @@ public sealed class PdfTextEditService
                 continue;
 
             PdfPage page = document.Pages[pageIndex];
-            double pageWidth = page.Width.Point;
+            var space = PageSpace.Of(page);
             double pageHeight = page.Height.Point;
 
-            // Append draws over the existing page content. XGraphics measures from the top left,
-            // matching the normalized mark coordinates.
+            // Append draws over the existing page content. XGraphics measures from the top left of
+            // the unturned page, in which its text runs, so a turned page turns the new text with it.
             using var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
             foreach (var mark in marks)
             {
-                // Normierte Koordinaten (0..1, Ursprung oben links) in Punkte umrechnen.
-                var rect = new XRect(
-                    Math.Clamp(mark.X, 0d, 1d) * pageWidth,
-                    Math.Clamp(mark.Y, 0d, 1d) * pageHeight,
-                    Math.Clamp(mark.Width, 0d, 1d) * pageWidth,
-                    Math.Clamp(mark.Height, 0d, 1d) * pageHeight);
+                // Normierte Koordinaten (0..1 der angezeigten Seite, Ursprung oben links) in Punkte der Seite umrechnen.
+                var (left, bottom, right, top) = space.ToUserRect(
+                    Math.Clamp(mark.X, 0d, 1d), Math.Clamp(mark.Y, 0d, 1d),
+                    Math.Clamp(mark.Width, 0d, 1d), Math.Clamp(mark.Height, 0d, 1d));
+                var rect = new XRect(left, pageHeight - top, right - left, top - bottom);
 
                 // Etwas größer abdecken, damit keine Reste des alten Textes stehen bleiben.
                 var cover = new XRect(rect.X - 1d, rect.Y - 1d, rect.Width + 2d, rect.Height + 2d);

@@ -153,8 +153,11 @@ public sealed class PdfTextService
     private static List<TextWord> WordsOf(Page page, PageSpace space, Dictionary<TextWord, double>? sizes = null)
     {
         var words = new List<TextWord>();
-        // The nearest-neighbour extractor keeps words whole that run sideways on a turned page.
-        foreach (Word word in page.GetWords(NearestNeighbourWordExtractor.Instance))
+        // PdfPig's default extractor reads only across the page; words that run sideways or upside
+        // down on a turned page stay whole with the nearest-neighbour extractor.
+        var across = page.Letters.ToLookup(l => l.TextOrientation == TextOrientation.Horizontal);
+        foreach (Word word in UglyToad.PdfPig.Util.DefaultWordExtractor.Instance.GetWords(across[true].ToList())
+                     .Concat(NearestNeighbourWordExtractor.Instance.GetWords(across[false].ToList())))
         {
             if (string.IsNullOrWhiteSpace(word.Text)) continue;
             PdfRectangle box = word.BoundingBox;

@@ -135,6 +135,19 @@ public class CommentJobTests
         var words = new PdfTextService().GetWords(vm.Session!.CurrentBytes, 0).Select(w => w.Text);
         Assert.Contains("Neuer", words);
         Assert.Contains("Text", words);
+
+        // On a turned page the new word takes the old one's place, turned with the page, and covers it.
+        Assert.True(await vm.EditAsync(s => s.RotatePages([1], 90)));
+        var old = Assert.Single(new PdfTextService().GetWords(vm.Session!.CurrentBytes, 1));
+        var turned = vm.FindTextLine(1, old.X + old.Width / 2, old.Y + old.Height / 2);
+        Assert.True(await vm.ApplyTextEditAsync(1, turned!.Value, "Beilage", "#FFFFFF"));
+        var edited = new PdfTextService().GetWords(vm.Session!.CurrentBytes, 1).Single(w => w.Text == "Beilage");
+        Assert.Equal(old.X, edited.X, 0.01);
+        Assert.Equal(old.Y, edited.Y, 0.01);
+        using var shown = TestPdf.Render(vm.Session.CurrentBytes, 1);
+        for (int y = (int)(old.Y * shown.Height); y < (old.Y + old.Height) * shown.Height; y++)
+            for (int x = (int)(old.X * shown.Width); x < (old.X + old.Width) * shown.Width; x++)
+                Assert.True(shown.GetPixel(x, y).Red >= 128 || y <= (edited.Y + edited.Height) * shown.Height + 1, $"dark at {x},{y}");
     }
 
     [AvaloniaFact]

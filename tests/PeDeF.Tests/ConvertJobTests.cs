@@ -118,13 +118,21 @@ public class ConvertJobTests
         window.Close();
     }
 
-    [Fact]
-    public async Task J51_AScannedPageBecomesSearchable()
+    [Theory]
+    [InlineData(0)]
+    [InlineData(90)]
+    public async Task J51_AScannedPageBecomesSearchable(int turn)
     {
+        // A page scanned sideways, then shown upright by /Rotate.
+        var text = PdfEditSession.FromImportedBytes(TestPdf.Make([("Rechnung Nummer", 100, 150)]));
+        if (turn != 0) text.RotatePages([0], -turn);
         var image = Path.Combine(TestPdf.Home, Guid.NewGuid() + ".png");
-        File.WriteAllBytes(image, await new PdfRenderService().RenderPageBytesAsync(TestPdf.Make([("Rechnung Nummer", 100, 150)]), 0, dpi: 200));
+        File.WriteAllBytes(image, await new PdfRenderService().RenderPageBytesAsync(text.CurrentBytes, 0, dpi: 200));
         var scan = Path.Combine(TestPdf.Home, Guid.NewGuid() + ".pdf");
         new PdfExportService().ImagesToPdf([image], scan);
+        var scanned = PdfEditSession.Open(scan);
+        if (turn != 0) scanned.RotatePages([0], turn);
+        File.WriteAllBytes(scan, scanned.CurrentBytes);
         Assert.Empty(new PdfTextService().Search(File.ReadAllBytes(scan), "Rechnung"));
         var target = Path.Combine(TestPdf.Home, Guid.NewGuid() + ".pdf");
 
@@ -132,11 +140,16 @@ public class ConvertJobTests
             await new PdfOcrService().MakeSearchableAsync(scan, target, engine);
 
         var hit = Assert.Single(new PdfTextService().Search(File.ReadAllBytes(target), "Rechnung"));
-        Assert.InRange(hit.Y, 0.1, 0.2);
         // The text layer is invisible: the page renders as the scan did.
         using var before = TestPdf.Render(File.ReadAllBytes(scan), 0);
         using var after = TestPdf.Render(File.ReadAllBytes(target), 0);
         Assert.Equal(before.Pixels.Count(p => p.Red < 128), after.Pixels.Count(p => p.Red < 128));
+        // The hit lies on the scanned word.
+        int dark = 0, all = 0;
+        for (int y = (int)(hit.Y * before.Height); y < (hit.Y + hit.Height) * before.Height; y++)
+            for (int x = (int)(hit.X * before.Width); x < (hit.X + hit.Width) * before.Width; x++, all++)
+                if (before.GetPixel(x, y).Red < 128) dark++;
+        Assert.InRange(dark, all / 10 + 1, all);
     }
 
     [Fact]
