@@ -151,6 +151,19 @@ public class CommentJobTests
     }
 
     [AvaloniaFact]
+    public async Task J22_TheCoverTakesThePapersColourBesideALineUpATurnedPage()
+    {
+        var vm = await LoadAsync(TestPdf.Make([("Zeile ████", 100, 100)]));
+        Assert.True(await vm.EditAsync(s => s.RotatePages([0], 270)));
+        await TestApp.Until(() => vm.Pages[0].Image is { } image && image.PixelSize.Width > image.PixelSize.Height);
+        var word = new PdfTextService().GetWords(vm.Session!.CurrentBytes, 0).Single(w => w.Text == "Zeile");
+        var line = vm.FindTextLine(0, word.X + word.Width / 2, word.Y + word.Height / 2)!.Value;
+
+        var sample = typeof(MainWindow).GetMethod("SampleBackground", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        Assert.Equal("#FFFFFF", sample.Invoke(null, [vm.Pages[0].Image, line]));
+    }
+
+    [AvaloniaFact]
     public async Task J23_AnEmbeddedImageIsMovedOutOfItsClipAndDeleted()
     {
         using var black = new SkiaSharp.SKBitmap(10, 10);

@@ -185,10 +185,12 @@ public partial class MainWindow : Window
         try
         {
             // Normalized coordinates: the middle of the line across, and 0.4 of its height above
-            // line.Y. Capping at 0.999 keeps the pixel index below the bitmap size; 0.999 × 1000
-            // px gives 999.
-            double nx = Math.Clamp(line.X + line.Width * 0.5, 0d, 0.999);
-            double ny = Math.Clamp(line.Y - line.Height * 0.4, 0d, 0.999);
+            // line.Y. A line taller than wide runs up or down a turned page, so the point goes 0.4
+            // of its width beside it and past its top end, off its own text. Capping at 0.999 keeps
+            // the pixel index below the bitmap size; 0.999 × 1000 px gives 999.
+            bool sideways = line.Height > line.Width;
+            double nx = Math.Clamp(sideways ? line.X - line.Width * 0.4 : line.X + line.Width * 0.5, 0d, 0.999);
+            double ny = Math.Clamp(line.Y - (sideways ? line.Width : line.Height) * 0.4, 0d, 0.999);
             return SamplePixelHex(image, nx, ny) ?? "#FFFFFF";
         }
         catch { return "#FFFFFF"; }
