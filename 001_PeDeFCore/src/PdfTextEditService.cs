@@ -43,7 +43,8 @@ public sealed class PdfTextEditService
             using var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
             foreach (var mark in marks)
             {
-                // Normierte Koordinaten (0..1 der angezeigten Seite, Ursprung oben links) in Punkte der Seite umrechnen.
+                // Normierte Koordinaten (0..1 der angezeigten Seite, Ursprung oben links) in Punkte
+                // der Seite umrechnen.
                 var (left, bottom, right, top) = space.ToUserRect(
                     Math.Clamp(mark.X, 0d, 1d), Math.Clamp(mark.Y, 0d, 1d),
                     Math.Clamp(mark.Width, 0d, 1d), Math.Clamp(mark.Height, 0d, 1d));
