@@ -290,7 +290,9 @@ public sealed class PdfEditSession
             var children = node.Outlines.ToList();
             node.Outlines.Clear();
             outlines.RemoveAt(i);
-            for (int c = 0; c < children.Count; c++) outlines.Insert(i + c, children[c]);
+            // PDFsharp inserts only before an entry; behind the last one the children are added.
+            for (int c = 0; c < children.Count; c++)
+                if (i + c < outlines.Count) outlines.Insert(i + c, children[c]); else outlines.Add(children[c]);
         }
     }
 

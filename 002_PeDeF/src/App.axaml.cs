@@ -22,6 +22,9 @@ public class App : Application
       OfficeConversionService.CleanupStaleDirectories();
 
       ApplyTheme(AppState.Current.Settings.Theme);
+      // A window manager may leave the clicked window active when a dialog or the slide show
+      // opens; each new window is made active so that it gets the keys from the first one on.
+      Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Avalonia.Threading.Dispatcher.UIThread.Post(window.Activate, Avalonia.Threading.DispatcherPriority.Background));
 
       if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
       {

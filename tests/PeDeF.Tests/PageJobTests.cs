@@ -55,6 +55,16 @@ public class PageJobTests
         Assert.False(await vm.EditAsync(s => s.DeletePages([0, 1, 2])));
         Assert.Equal("Es muss mindestens eine Seite übrig bleiben.", vm.StatusMessage.Split(": ").Last());
         Assert.Equal(3, vm.Pages.Count);
+
+        // The last bookmark of its list goes with its page; its entry on a kept page takes its place.
+        using var doc = PdfReader.Open(new MemoryStream(Five), PdfDocumentOpenMode.Modify);
+        doc.Outlines.Add("S1", doc.Pages[0]);
+        doc.Outlines.Add("S4", doc.Pages[3]).Outlines.Add("S5", doc.Pages[4]);
+        using var output = new MemoryStream();
+        doc.Save(output, false);
+        vm = await LoadAsync(output.ToArray());
+        Assert.True(await vm.EditAsync(s => s.DeletePages([3])));
+        Assert.Equal([("S1", 0, 0), ("S5", 3, 0)], vm.Outline.Select(o => (o.Title, o.PageIndex, o.Level)));
     }
 
     [AvaloniaFact]
