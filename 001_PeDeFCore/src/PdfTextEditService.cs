@@ -36,19 +36,20 @@ public sealed class PdfTextEditService
 
             PdfPage page = document.Pages[pageIndex];
             var space = PageSpace.Of(page);
-            double pageHeight = page.Height.Point;
 
-            // Append draws over the existing page content. XGraphics measures from the top left of
-            // the unturned page, in which its text runs, so a turned page turns the new text with it.
+            // Append draws over the existing page content, here in points of the page as shown (top
+            // left, turned with /Rotate), in which the normalized marks are measured.
             using var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
+            gfx.MultiplyTransform(space.ToGraphics(page.Height.Point));
             foreach (var mark in marks)
             {
                 // Normierte Koordinaten (0..1 der angezeigten Seite, Ursprung oben links) in Punkte
-                // der Seite umrechnen.
-                var (left, bottom, right, top) = space.ToUserRect(
-                    Math.Clamp(mark.X, 0d, 1d), Math.Clamp(mark.Y, 0d, 1d),
-                    Math.Clamp(mark.Width, 0d, 1d), Math.Clamp(mark.Height, 0d, 1d));
-                var rect = new XRect(left, pageHeight - top, right - left, top - bottom);
+                // der angezeigten Seite umrechnen.
+                var rect = new XRect(
+                    Math.Clamp(mark.X, 0d, 1d) * space.VisualWidth,
+                    Math.Clamp(mark.Y, 0d, 1d) * space.VisualHeight,
+                    Math.Clamp(mark.Width, 0d, 1d) * space.VisualWidth,
+                    Math.Clamp(mark.Height, 0d, 1d) * space.VisualHeight);
 
                 // Etwas größer abdecken, damit keine Reste des alten Textes stehen bleiben.
                 var cover = new XRect(rect.X - 1d, rect.Y - 1d, rect.Width + 2d, rect.Height + 2d);
@@ -57,16 +58,25 @@ public sealed class PdfTextEditService
 
                 if (!string.IsNullOrEmpty(mark.NewText))
                 {
+                    // The new text runs like the old letters under the mark as shown: the frame is
+                    // turned about the box so that its line starts where the old one started, and the
+                    // box's width lies along the line.
+                    int turn = new PdfTextService().TurnIn(source, pageIndex, mark.X, mark.Y, mark.Width, mark.Height);
+                    var state = gfx.Save();
+                    gfx.TranslateTransform(turn is 90 or 180 ? rect.Right : rect.Left, turn is 180 or 270 ? rect.Bottom : rect.Top);
+                    gfx.RotateTransform(turn);
+                    var box = turn is 90 or 270 ? new XRect(0, 0, rect.Height, rect.Width) : new XRect(0, 0, rect.Width, rect.Height);
                     // Without an explicit size the text fills 80% of the box height, at least 6
                     // pt. For example, a 20 pt high box gives 16 pt.
-                    double fontSize = mark.FontSize > 0d ? mark.FontSize : Math.Max(6d, rect.Height * 0.8);
+                    double fontSize = mark.FontSize > 0d ? mark.FontSize : Math.Max(6d, box.Height * 0.8);
                     var font = new XFont("LiberationSans", fontSize);
                     var brush = new XSolidBrush(ParseColor(mark.TextHex, XColors.Black));
-                    gfx.DrawString(mark.NewText, font, brush, rect, new XStringFormat
+                    gfx.DrawString(mark.NewText, font, brush, box, new XStringFormat
                     {
                         Alignment = XStringAlignment.Near,
                         LineAlignment = XLineAlignment.Center
                     });
+                    gfx.Restore(state);
                 }
             }
         }

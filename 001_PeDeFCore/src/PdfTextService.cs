@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
@@ -31,8 +32,9 @@ public sealed class PdfTextService
     }
 
     /// <summary>
-    /// Fasst Wörter, deren senkrechte Mitten nahe beieinander liegen, zu Zeilen zusammen: von oben
-    /// nach unten, in der Zeile von links nach rechts. Die Schriftgröße bleibt hier 0 (unbekannt).
+    /// Fasst Wörter, deren Mitten quer zur Schrift nahe beieinander liegen, zu Zeilen zusammen, jede
+    /// Schriftrichtung für sich und in ihrer Leserichtung: aufrecht von oben nach unten, in der Zeile
+    /// von links nach rechts. Die Schriftgröße bleibt hier 0 (unbekannt).
     /// </summary>
     public static IReadOnlyList<TextLine> GroupIntoLines(IEnumerable<TextWord> words)
         => Group(words).Select(line => ToLine(line)).ToList();
@@ -56,6 +58,21 @@ public sealed class PdfTextService
         }
         return null;
     }
+
+    /// <summary>
+    /// Wie die meisten Wörter, deren Mitte im normierten Bereich liegt, auf der gezeigten Seite gedreht
+    /// sind, in Grad im Uhrzeigersinn (0, 90, 180, 270); ohne Wörter 0.
+    /// </summary>
+    internal int TurnIn(byte[] pdf, int pageIndex, double x, double y, double width, double height)
+        => GetWords(pdf, pageIndex)
+            .Where(w => Contains(new TextWord("", x, y, width, height), (w.X + w.Width / 2, w.Y + w.Height / 2)))
+            .GroupBy(TurnOf).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault() switch
+        {
+            TextOrientation.Rotate90 => 90,
+            TextOrientation.Rotate180 => 180,
+            TextOrientation.Rotate270 => 270,
+            _ => 0,
+        };
 
     /// <summary>Sucht ohne Rücksicht auf Groß-/Kleinschreibung in jeder Zeile; ein Treffer darf Wörter überspannen.</summary>
     public IReadOnlyList<TextMatch> Search(byte[] pdf, string query)
@@ -127,9 +144,13 @@ public sealed class PdfTextService
                 {
                     if (w > 0)
                     {
-                        // Mehr als eine Schriftgröße Abstand gilt als Spaltengrenze, ein Leerzeichen ist
-                        // schmaler; beides in Punkten, denn die Lagen sind Anteile der Seitenbreite.
-                        double gap = (line[w].X - (line[w - 1].X + line[w - 1].Width)) * page.Width;
+                        // Mehr als eine Schriftgröße Abstand entlang der Zeile gilt als Spaltengrenze,
+                        // ein Leerzeichen ist schmaler; beides in Punkten, denn die Lagen sind Anteile
+                        // der Seitenbreite (seitwärts laufender Schrift: der Seitenhöhe).
+                        var turn = TurnOf(line[w]);
+                        var (start, _, _, _) = Frame(line[w], turn);
+                        var (before, length, _, _) = Frame(line[w - 1], turn);
+                        double gap = (start - (before + length)) * (turn is TextOrientation.Rotate90 or TextOrientation.Rotate270 ? page.Height : page.Width);
                         text.Append(gap > Math.Max(sizes[line[w]], sizes[line[w - 1]]) ? '\t' : ' ');
                     }
                     text.Append(line[w].Text);
@@ -149,6 +170,14 @@ public sealed class PdfTextService
 
     private static List<TextWord> WordsOf(Page page) => WordsOf(page, Shown(page));
 
+    /// <summary>
+    /// Die Richtung der gedrehten Wörter, wie sie zuletzt gelesen wurden (aufrechte fehlen), denn ein
+    /// <see cref="TextWord"/> trägt sie nicht und <see cref="GroupIntoLines"/> bekommt nur Wörter.
+    /// </summary>
+    private static readonly ConcurrentDictionary<TextWord, TextOrientation> Turns = new();
+
+    private static TextOrientation TurnOf(TextWord word) => Turns.GetValueOrDefault(word, TextOrientation.Horizontal);
+
     /// <param name="sizes">Nimmt, wenn angegeben, die Schriftgröße jedes Wortes in Punkten auf.</param>
     private static List<TextWord> WordsOf(Page page, PageSpace space, Dictionary<TextWord, double>? sizes = null)
     {
@@ -163,6 +192,7 @@ public sealed class PdfTextService
             PdfRectangle box = word.BoundingBox;
             var (x, y, w, h) = space.ToNormalizedRect(box.Left, box.Bottom, box.Right, box.Top);
             words.Add(new TextWord(word.Text, x, y, w, h));
+            if (word.TextOrientation != TextOrientation.Horizontal) Turns[words[^1]] = word.TextOrientation;
             if (sizes != null) sizes[words[^1]] = word.Letters.Max(l => l.PointSize);
         }
         return words;
@@ -174,22 +204,42 @@ public sealed class PdfTextService
     private static List<List<TextWord>> Group(IEnumerable<TextWord> words)
     {
         var lines = new List<List<TextWord>>();
-        foreach (var word in words.OrderBy(w => w.Y + w.Height / 2))
+        // Jede Schriftrichtung bildet eigene Zeilen, gemessen in ihrem eigenen Rahmen (Frame).
+        foreach (var direction in words.GroupBy(TurnOf))
         {
-            double centre = word.Y + word.Height / 2;
-            // Ein Wort gehört zur letzten Zeile, wenn seine Mitte innerhalb der halben Höhe von deren Mitte liegt.
-            var line = lines.Count > 0 ? lines[^1] : null;
-            if (line != null)
+            int first = lines.Count;
+            foreach (var word in direction.OrderBy(w => Frame(w, direction.Key).Across))
             {
-                double lineCentre = line.Average(w => w.Y + w.Height / 2);
-                double tolerance = Math.Max(word.Height, line.Max(w => w.Height)) / 2;
-                if (Math.Abs(centre - lineCentre) <= tolerance) { line.Add(word); continue; }
+                var (_, _, centre, height) = Frame(word, direction.Key);
+                // Ein Wort gehört zur letzten Zeile, wenn seine Mitte innerhalb der halben Höhe von deren Mitte liegt.
+                var line = lines.Count > first ? lines[^1] : null;
+                if (line != null)
+                {
+                    double lineCentre = line.Average(w => Frame(w, direction.Key).Across);
+                    double tolerance = Math.Max(height, line.Max(w => Frame(w, direction.Key).Height)) / 2;
+                    if (Math.Abs(centre - lineCentre) <= tolerance) { line.Add(word); continue; }
+                }
+                lines.Add([word]);
             }
-            lines.Add([word]);
+            foreach (var line in lines.Skip(first)) line.Sort((a, b) => Frame(a, direction.Key).Along.CompareTo(Frame(b, direction.Key).Along));
         }
-        foreach (var line in lines) line.Sort((a, b) => a.X.CompareTo(b.X));
         return lines;
     }
+
+    /// <summary>
+    /// Ein Wort im Rahmen seiner Schrift, wie sie gelesen wird: Anfang und Länge entlang der Zeile,
+    /// Mitte und Höhe quer zu ihr; beide Achsen wachsen in Leserichtung. Nach rechts gedrehte Schrift
+    /// (Rotate90) läuft nach unten und ihre nächste Zeile steht links, nach links gedrehte läuft nach
+    /// oben und ihre nächste Zeile steht rechts, kopfstehende läuft nach links und ihre nächste Zeile
+    /// steht darüber.
+    /// </summary>
+    private static (double Along, double Length, double Across, double Height) Frame(TextWord w, TextOrientation turn) => turn switch
+    {
+        TextOrientation.Rotate90 => (w.Y, w.Height, -(w.X + w.Width / 2), w.Width),
+        TextOrientation.Rotate270 => (-(w.Y + w.Height), w.Height, w.X + w.Width / 2, w.Width),
+        TextOrientation.Rotate180 => (-(w.X + w.Width), w.Width, -(w.Y + w.Height / 2), w.Height),
+        _ => (w.X, w.Width, w.Y + w.Height / 2, w.Height),
+    };
 
     private static TextLine ToLine(List<TextWord> words)
     {

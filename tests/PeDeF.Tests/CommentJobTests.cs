@@ -148,6 +148,25 @@ public class CommentJobTests
         for (int y = (int)(old.Y * shown.Height); y < (old.Y + old.Height) * shown.Height; y++)
             for (int x = (int)(old.X * shown.Width); x < (old.X + old.Width) * shown.Width; x++)
                 Assert.True(shown.GetPixel(x, y).Red >= 128 || y <= (edited.Y + edited.Height) * shown.Height + 1, $"dark at {x},{y}");
+
+        // On a /Rotate 90 page whose text reads upright, the new text reads upright in the old place.
+        using var doc = PdfReader.Open(new MemoryStream(TestPdf.Make([])), PdfDocumentOpenMode.Modify);
+        doc.Pages[0].Rotate = 90;
+        using (var gfx = XGraphics.FromPdfPage(doc.Pages[0]))
+        {
+            gfx.MultiplyTransform(PageSpace.Of(doc.Pages[0]).ToGraphics(doc.Pages[0].Height.Point));
+            gfx.DrawString("Golf", new XFont("LiberationSans", 14), XBrushes.Black, 100, 100);
+        }
+        var upright = new MemoryStream();
+        doc.Save(upright, false);
+        vm = await LoadAsync(upright.ToArray());
+        var golf = Assert.Single(new PdfTextService().GetWords(vm.Session!.CurrentBytes, 0));
+        var golfLine = vm.FindTextLine(0, golf.X + golf.Width / 2, golf.Y + golf.Height / 2);
+        Assert.True(await vm.ApplyTextEditAsync(0, golfLine!.Value, "Golfclub", "#FFFFFF"));
+        var club = new PdfTextService().GetWords(vm.Session!.CurrentBytes, 0).Single(w => w.Text == "Golfclub");
+        Assert.True(club.Width * 842 > club.Height * 595, club.ToString());
+        Assert.Equal(golf.X, club.X, 0.01);
+        Assert.Equal(golf.Y, club.Y, 0.01);
     }
 
     [AvaloniaFact]

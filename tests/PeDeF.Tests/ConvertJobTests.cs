@@ -46,6 +46,7 @@ public class ConvertJobTests
             gfx.DrawString("4711", mono, XBrushes.Black, 400, 100);
             // A space is wider than "now" and "or" are high.
             gfx.DrawString("42 EUR now or never", mono, XBrushes.Black, 72, 130);
+            gfx.DrawString("Ende", mono, XBrushes.Black, 72, 160);
         }
         using var pdf = new MemoryStream();
         doc.Save(pdf, false);
@@ -53,6 +54,11 @@ public class ConvertJobTests
         var text = new PdfTextService().ExtractText(pdf.ToArray());
         Assert.Contains("Menge Preis Summe\t4711", text);
         Assert.Contains("42 EUR now or never\n", text);
+
+        // Turned right in the program, the lines run down the page and read as before.
+        var session = PdfEditSession.Open(TestPdf.Save(pdf.ToArray()));
+        session.RotatePages([0], 90);
+        Assert.Contains("Menge Preis Summe\t4711\n42 EUR now or never\nEnde\n", new PdfTextService().ExtractText(session.CurrentBytes));
     }
 
     [Fact]

@@ -311,6 +311,15 @@ public class DocumentJobTests
         Assert.Equal(1, hit.PageIndex);
         Assert.InRange(hit.X, 0.86, 0.89);
         Assert.InRange(hit.Y, 0.16, 0.18);
+
+        // Three lines turned right run down the page: a phrase of the middle one is found on it alone.
+        vm = await LoadAsync(TestPdf.Make([("Erste Zeile hier", 100, 100), ("Zweite Zeile dort", 100, 120), ("Dritte Zeile da", 100, 140)]));
+        Assert.True(await vm.EditAsync(s => s.RotatePages([0], 90)));
+        var phrase = Assert.Single(new PdfTextService().Search(vm.Session!.CurrentBytes, "Zeile dort"));
+        var dort = new PdfTextService().GetWords(vm.Session.CurrentBytes, 0).Single(w => w.Text == "dort");
+        Assert.Equal((dort.X, dort.Width), (phrase.X, phrase.Width));
+        Assert.Equal(dort.Y + dort.Height, phrase.Y + phrase.Height, 0.001);
+        Assert.True(phrase.Height > 2 * dort.Height);
     }
 
     [AvaloniaFact]
