@@ -23,7 +23,8 @@ public class App : Application
 
       ApplyTheme(AppState.Current.Settings.Theme);
       // A window manager may leave the clicked window active when a dialog or the slide show
-      // opens; each new window is made active so that it gets the keys from the first one on.
+      // opens; each new window is made active once it is shown (posted, since the manager ignores
+      // an activation that comes before it has taken the window), so it gets the first key.
       Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Avalonia.Threading.Dispatcher.UIThread.Post(window.Activate, Avalonia.Threading.DispatcherPriority.Background));
 
       if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
