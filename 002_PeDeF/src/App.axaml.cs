@@ -4,6 +4,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Data.Core;
 using Avalonia.Data.Core.Plugins;
 using Avalonia.Markup.Xaml;
+using Avalonia.VisualTree;
 using PeDeF.Core;
 using PeDeF.ViewModels;
 using PeDeF.Views;
@@ -25,7 +26,14 @@ public class App : Application
       // A window manager may leave the clicked window active when a dialog or the slide show
       // opens; each new window is made active once it is shown (posted, since the manager ignores
       // an activation that comes before it has taken the window), so it gets the first key.
-      Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Avalonia.Threading.Dispatcher.UIThread.Post(window.Activate, Avalonia.Threading.DispatcherPriority.Background));
+      // All windows share one focused control; one still left in another window is let go, so
+      // keys reach the new window itself and its Default and Cancel buttons answer Return and Esc.
+      Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+      {
+         window.Activate();
+         if (window.FocusManager?.GetFocusedElement() is Visual focused && !window.IsVisualAncestorOf(focused))
+            window.FocusManager.ClearFocus();
+      }, Avalonia.Threading.DispatcherPriority.Background));
 
       if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
       {
