@@ -391,7 +391,14 @@ public sealed class PdfEditSession
     /// bleiben unverändert.</summary>
     public void SaveCopy(string path)
     {
-        // The save always starts from the unencrypted bytes, and the known protection is
+        // A read-only session holds an unprotected copy of the pages, so its copy is the file as
+        // read, with its protection, just as Save writes it.
+        if (_restrictedOriginal is { } original)
+        {
+            File.WriteAllBytes(path, original);
+            return;
+        }
+        // Otherwise the save starts from the unencrypted bytes, and the known protection is
         // re-applied to the copy.
         using var doc = LoadDocument(_current, null);
         ApplyProtection(doc);

@@ -63,7 +63,20 @@ public static class PdfFormService
             // A name shared by several leaves gives every one of them the same value.
             if (leaf is PdfTextField text && textValues.TryGetValue(leaf.Name, out var value))
             {
-                text.Text = value;
+                // PDFsharp draws only a field that is its own widget; one shown by several
+                // widgets gets its value and each widget's appearance as a choice field does.
+                if (!text.HasKids)
+                {
+                    text.Text = value;
+                }
+                else
+                {
+                    text.Elements["/V"] = new PdfString(value, PdfStringEncoding.Unicode);
+                    foreach (var widget in WidgetsOf(text))
+                    {
+                        DrawValueAppearance(document, widget, value);
+                    }
+                }
             }
             else if (leaf is PdfCheckBoxField check
                 && checkValues.TryGetValue(leaf.Name, out var isChecked))
@@ -77,6 +90,14 @@ public static class PdfFormService
                         $"Ankreuzfeld „{leaf.Name}“ hat keinen definierten Ankreuz-Zustand."));
                 }
                 check.Checked = isChecked;
+                // PDFsharp switches one widget only; a box shown by several widgets switches each.
+                if (check.HasKids)
+                {
+                    foreach (var widget in WidgetsOf(check))
+                    {
+                        widget.Elements.SetName("/AS", isChecked && OnState(widget) is { } on ? "/" + on : "/Off");
+                    }
+                }
             }
         }
 
@@ -90,7 +111,7 @@ public static class PdfFormService
     }
 
     /// <summary>
-    /// Sammelt die Blattfelder (Felder ohne Kinder; Sonderfall: das
+    /// Sammelt die Blattfelder (Felder ohne Feld-Kinder; Sonderfall: das
     /// Optionsfeld Radio ist Blatt trotz Kindern). Die Schachtelungstiefe
     /// ist beschränkt (MaxFieldDepth) und ein bereits besuchter Knoten
     /// (Zyklus aus einem Kids-Eintrag auf sich selbst – vom Öffnen nicht
@@ -111,7 +132,7 @@ public static class PdfFormService
             FormFieldKind kind = KindOf(field);
             // Knoten mit leerem Kids-Array sind Blätter, sonst fiele das
             // Feld aus Durchlauf und Füllung heraus.
-            if (kind is not FormFieldKind.Radio && field.HasKids && field.Fields.Count > 0)
+            if (kind is not FormFieldKind.Radio && HasFieldKids(field))
             {
                 if (CanDescend(field, seen, depth))
                 {
@@ -307,7 +328,7 @@ public static class PdfFormService
         for (int i = 0; i < fields.Count; i++)
         {
             PdfAcroField field = fields[i];
-            if (KindOf(field) is not FormFieldKind.Radio && field.HasKids && field.Fields.Count > 0)
+            if (KindOf(field) is not FormFieldKind.Radio && HasFieldKids(field))
             {
                 if (CanDescend(field, seen, depth))
                 {
@@ -403,8 +424,8 @@ public static class PdfFormService
     }
 
     /// <summary>
-    /// Blattsammlung für das Füllen: steigt in alle Felder mit Kindern ab,
-    /// auch in Optionsfelder.
+    /// Blattsammlung für das Füllen: steigt in alle Felder ab, deren
+    /// Kinder Felder sind.
     /// </summary>
     private static void CollectLeafFields(
         PdfAcroField.PdfAcroFieldCollection fields,
@@ -416,9 +437,9 @@ public static class PdfFormService
         for (int i = 0; i < fields.Count; i++)
         {
             PdfAcroField field = fields[i];
-            // Unlike CollectLeaves and CollectFillable, this also splits a radio group into its
-            // kids, so FillFields never matches a radio group by its own name.
-            if (field.HasKids && field.Fields.Count > 0)
+            // A radio group, like any field whose kids are only its widgets, stays one leaf here
+            // too; FillFields matches it by neither text nor check box.
+            if (HasFieldKids(field))
             {
                 if (CanDescend(field, seen, depth))
                 {
@@ -431,6 +452,14 @@ public static class PdfFormService
             }
         }
     }
+
+    /// <summary>
+    /// True, wenn unter den Kindern Felder (mit /T) sind. Kinder ohne Namen sind nur die Widgets
+    /// des Feldes, etwa dasselbe Feld auf zwei Seiten; das Feld bleibt dann ein Blatt.
+    /// </summary>
+    private static bool HasFieldKids(PdfAcroField field) =>
+        field.HasKids && Enumerable.Range(0, field.Fields.Count)
+            .Any(i => field.Fields[i].Elements.ContainsKey("/T"));
 
     /// <summary>
     /// Geprüftes Absteigen: nur unter der Tiefengrenze (MaxFieldDepth)

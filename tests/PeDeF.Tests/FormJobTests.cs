@@ -1,4 +1,7 @@
 using Avalonia.Headless.XUnit;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
 using PeDeF.Core;
 using PeDeF.ViewModels;
 using PeDeF.Views;
@@ -58,6 +61,8 @@ public class FormJobTests
 
         var fields = PdfFormService.ReadFields(filled).ToDictionary(f => f.Name);
         Assert.Equal(("Max", true, "Rot"), (fields["Name"].Text, fields["Zustimmung"].Checked, fields["Farbe"].Text));
+        var boxes = PdfReader.Open(new MemoryStream(filled), PdfDocumentOpenMode.Import).AcroForm!.Fields["Zustimmung"]!.Elements.GetArray("/Kids")!;
+        Assert.All(boxes.Elements, box => Assert.Equal("/Yes", ((PdfDictionary)((PdfReference)box).Value).Elements.GetName("/AS")));
         Assert.Throws<ArgumentException>(() => PdfFormService.SetChoice(Form, "Farbe", "Grün"));
         Assert.Throws<InvalidOperationException>(() => PdfFormService.FillFields(TestPdf.Make([]),
             new Dictionary<string, string>(), new Dictionary<string, bool>()));
@@ -121,6 +126,9 @@ public class FormJobTests
         Assert.True(await reopened.LoadPdfAsync(target, "auf", false));
         Assert.True(reopened.IsRestricted);
         Assert.False(reopened.EnsureEditable());
+        var copy = Path.Combine(TestPdf.Home, Guid.NewGuid() + ".pdf");
+        reopened.Session!.SaveCopy(copy);
+        Assert.True(new PdfSecurityService().IsEncrypted(copy));
         Assert.True(await reopened.UnlockAsync("rechte"));
         Assert.True(reopened.EnsureEditable());
     }

@@ -96,7 +96,7 @@ public class OverlayTests
     public async Task ClickOnAFormFieldRaisesFormFieldClicked()
     {
         var (window, vm) = await TestApp.OpenAsync(TestPdf.WithForm(Pdf));
-        await TestApp.Until(() => vm.Pages[0].FormAreas.Count == 5);
+        await TestApp.Until(() => vm.Pages[0].FormAreas.Count == 7);
         FormArea? clicked = null;
         void Record(AnnotationOverlay _, FormArea area) => clicked = area;
         AnnotationOverlay.FormFieldClicked += Record;

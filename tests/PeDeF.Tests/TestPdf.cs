@@ -57,8 +57,8 @@ public static class TestPdf
     }
 
     /// <summary>
-    /// Adds a form to page 0: text field "Name" (100,200 200×30 pt from the top left), check box
-    /// "Zustimmung" (100,250), combo box "Land" with DE/AT (100,300) and radio group "Farbe" with
+    /// Adds a form to page 0: text field "Name", shown twice (100,200 and 350,200, 200×30 pt from the top left), check box
+    /// "Zustimmung", shown twice (100,250 and 300,250), combo box "Land" with DE/AT (100,300) and radio group "Farbe" with
     /// Rot/Blau (100,350 and 140,350).
     /// </summary>
     public static byte[] WithForm(byte[] pdf)
@@ -98,14 +98,26 @@ public static class TestPdf
             ap.Elements["/N"] = states;
             return ap;
         }
-        var text = Widget(100, 200, 200, 30);
+        var text = new PdfDictionary(doc);
+        doc.Internals.AddObject(text);
         text.Elements.SetName("/FT", "/Tx");
         text.Elements["/T"] = new PdfString("Name");
-        var check = Widget(100, 250, 20, 20);
+        text.Elements["/Kids"] = new PdfArray(doc, Widget(100, 200, 200, 30, text).Reference!, Widget(350, 200, 200, 30, text).Reference!);
+        fields.Elements.Add(text.Reference!);
+        var check = new PdfDictionary(doc);
+        doc.Internals.AddObject(check);
         check.Elements.SetName("/FT", "/Btn");
         check.Elements["/T"] = new PdfString("Zustimmung");
-        check.Elements["/AP"] = States("Yes");
-        check.Elements.SetName("/AS", "/Off");
+        var boxes = new PdfArray(doc);
+        foreach (var x in new[] { 100.0, 300.0 })
+        {
+            var box = Widget(x, 250, 20, 20, check);
+            box.Elements["/AP"] = States("Yes");
+            box.Elements.SetName("/AS", "/Off");
+            boxes.Elements.Add(box.Reference!);
+        }
+        check.Elements["/Kids"] = boxes;
+        fields.Elements.Add(check.Reference!);
         var combo = Widget(100, 300, 150, 20);
         combo.Elements.SetName("/FT", "/Ch");
         combo.Elements.SetInteger("/Ff", 1 << 17);
