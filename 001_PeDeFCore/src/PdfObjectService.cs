@@ -98,9 +98,10 @@ public static class PdfObjectService
         image.Sequence.RemoveAt(image.Position);
         Write(image);
 
-        // drawing the same picture more than once on a page is legal, so the resource is
-        // dropped only once no remaining draw on the page references it any longer
-        bool unused = Find(page).All(other => other.Name != image.Name);
+        // drawing the same picture more than once is legal, and pages may share one resource
+        // dictionary, so the resource is dropped only once no remaining draw on any page
+        // references that name any longer
+        bool unused = doc.Pages.Cast<PdfPage>().SelectMany(Find).All(other => other.Name != image.Name);
         if (unused && Deref(Deref(page.Elements["/Resources"])?.Elements["/XObject"]) is { } xobjects)
         {
             xobjects.Elements.Remove(image.Name);

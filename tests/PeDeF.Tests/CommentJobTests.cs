@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using PdfSharp.Drawing;
+using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PeDeF.Core;
 using PeDeF.ViewModels;
@@ -208,6 +209,17 @@ public class CommentJobTests
             Assert.Equal(SkiaSharp.SKColors.Black, page.GetPixel(page.Width / 2 + 20, page.Height / 2 + 20));
         Assert.True(await vm.DeleteObjectAsync(moved));
         Assert.Empty(PdfObjectService.ListImages(vm.Session.CurrentBytes));
+
+        // Two pages that draw the picture through one shared resource dictionary: the other page keeps it.
+        using var shared = new PdfDocument();
+        var picture = XImage.FromStream(new MemoryStream(png));
+        for (int i = 0; i < 2; i++)
+            using (var gfx = XGraphics.FromPdfPage(shared.AddPage())) gfx.DrawImage(picture, 100, 300, 100, 140);
+        shared.Internals.AddObject(shared.Pages[0].Resources);
+        shared.Pages[1].Elements["/Resources"] = shared.Pages[0].Elements["/Resources"] = shared.Pages[0].Resources.Reference;
+        var sharedBytes = new MemoryStream();
+        shared.Save(sharedBytes, false);
+        Assert.Equal(1, Assert.Single(PdfObjectService.ListImages(PdfObjectService.DeleteImage(sharedBytes.ToArray(), 0, 0))).PageIndex);
     }
 
     [AvaloniaFact]
