@@ -41,12 +41,13 @@ public sealed class PdfSecurityService
         var encrypted = false;
         try
         {
-            // Aborting in the callback makes opening fail; the exception is swallowed because the
-            // flag already holds the answer.
+            // Aborting in the callback makes opening fail; that exception is swallowed because the
+            // flag already holds the answer. Any other failure (missing, unreadable or corrupt
+            // file) reaches the caller.
             using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import,
                 new PdfPasswordProvider(args => { encrypted = true; args.Abort = true; }));
         }
-        catch
+        catch when (encrypted)
         {
         }
         return encrypted;

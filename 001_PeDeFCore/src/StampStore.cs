@@ -29,15 +29,16 @@ public sealed class StampStore
         }
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
-            // An unreadable list reads as empty. A following AddText then writes a file that holds
-            // only the new stamp.
+            // An unreadable list reads as an empty array, never a List, so AddText and RemoveText
+            // can tell it apart and leave the file alone.
             return Array.Empty<TextStamp>();
         }
     }
 
     public void AddText(TextStamp stamp)
     {
-        var list = TextStamps().ToList();
+        // An unreadable list is not overwritten: that would lose every saved stamp.
+        if (TextStamps() is not List<TextStamp> list) return;
         // Records compare by value, so a stamp with equal text, colour, lines and flags counts as
         // already present.
         if (!list.Contains(stamp)) // derselbe Stempel mehrfach wäre nur im Weg
@@ -46,7 +47,7 @@ public sealed class StampStore
 
     public void RemoveText(TextStamp stamp)
     {
-        var list = TextStamps().ToList();
+        if (TextStamps() is not List<TextStamp> list) return;
         // Only the first equal stamp is removed, and the file is written only if something was
         // removed.
         if (list.Remove(stamp)) Write(list);
