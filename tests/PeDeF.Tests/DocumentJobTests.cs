@@ -120,7 +120,7 @@ public class DocumentJobTests
     }
 
     [AvaloniaFact]
-    public void J5_TabsCycleAndTheStartTabStays()
+    public async Task J5_TabsCycleAndTheStartTabStays()
     {
         var shell = new ShellViewModel();
         var first = shell.NewTab();
@@ -132,6 +132,16 @@ public class DocumentJobTests
         shell.CloseTab(first);
         shell.CloseTab(shell.Tabs.First(t => t.IsStartTab));
         Assert.Equal(2, shell.Tabs.Count);
+
+        // A tab closed in the window no longer hears the shared settings.
+        var (window, vm) = await TestApp.OpenAsync(TwoPages);
+        window.KeyPressQwerty(Avalonia.Input.PhysicalKey.W, Avalonia.Input.RawInputModifiers.Control);
+        await TestApp.Until(() => ((MainViewModel)window.DataContext!).IsStartTab);
+        var heard = false;
+        vm.PropertyChanged += (_, _) => heard = true;
+        AppState.Current.CommitSettings();
+        Assert.False(heard);
+        window.Close();
     }
 
     [AvaloniaFact]

@@ -116,8 +116,8 @@ public static class MacPrintService {
             .Where(p => p.Item2 != null)
             .Select(p => (
                 p.Item1,
-                (int)Math.Round(p.Item2!.Value.width * 100 / HundredthsMmPerInch),
-                (int)Math.Round(p.Item2!.Value.height * 100 / HundredthsMmPerInch)))
+                (int)Math.Round(p.Item2!.Value.width / 100),
+                (int)Math.Round(p.Item2!.Value.height / 100)))
             .ToList();
     }
 

@@ -24,24 +24,36 @@ public partial class MainViewModel : ViewModelBase
     {
         // Geteilter Zustand: Änderungen hier laufen in jeden offenen Tab mit (Toolbar-Bindings),
         // die dokumenteigene Statusanzeige meldet sich nur bei eigenen Meldungen (ReportError/ReportInfo).
-        App.PropertyChanged += (_, e) =>
-        {
-            // Only these shared properties are forwarded, so every tab's bindings update when the
-            // license or recent-files state changes.
-            if (e.PropertyName is nameof(AppState.IsLicensed)
-                or nameof(AppState.LicenseStatus) or nameof(AppState.HasRecentFiles)
-                or nameof(AppState.RememberRecent))
-            {
-                OnPropertyChanged(e.PropertyName);
-            }
-        };
-        App.SettingsChanged += () =>
-        {
-            OnPropertyChanged(nameof(StatusBarVisible));
-            OnPropertyChanged(nameof(PaperTint));
-        };
+        App.PropertyChanged += OnAppPropertyChanged;
+        App.SettingsChanged += OnSettingsChanged;
         // The ribbon starts collapsed when the toolbar setting is off.
         RibbonCollapsed = !App.Settings.ShowToolbar;
+    }
+
+    private void OnAppPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        // Only these shared properties are forwarded, so every tab's bindings update when the
+        // license or recent-files state changes.
+        if (e.PropertyName is nameof(AppState.IsLicensed)
+            or nameof(AppState.LicenseStatus) or nameof(AppState.HasRecentFiles)
+            or nameof(AppState.RememberRecent))
+        {
+            OnPropertyChanged(e.PropertyName);
+        }
+    }
+
+    private void OnSettingsChanged()
+    {
+        OnPropertyChanged(nameof(StatusBarVisible));
+        OnPropertyChanged(nameof(PaperTint));
+    }
+
+    /// <summary>Meldet einen geschlossenen Reiter vom geteilten Zustand ab, sonst hielte dieser ihn
+    /// samt Seitenbildern fest.</summary>
+    public void Release()
+    {
+        App.PropertyChanged -= OnAppPropertyChanged;
+        App.SettingsChanged -= OnSettingsChanged;
     }
 
     public AppState App { get; } = AppState.Current;

@@ -35,8 +35,10 @@ public partial class MainWindow : Window
         if (id == "openoffice") { OnOpenOfficeClick(this, args); return; }
 
         // Every other tool acts on an open document; without one the user is asked to open a PDF
-        // first, and cancelling that aborts the tool.
-        if (!vm.HasDocument && !await PickOpenPdfAsync()) return;
+        // first, and cancelling that aborts the tool, as does a file shown in another window.
+        if (!vm.HasDocument && await PickOpenPdfAsync() != this) return;
+        // The tools below act on the tab now shown, which is the picked file's.
+        vm = (MainViewModel)DataContext!;
 
         // Ids that match no case fall through silently, so a new tool id in the dialog does
         // nothing until a case is added here.

@@ -173,6 +173,7 @@ public partial class MainWindow : Window
                     await SaveAsAsync();
                     break;
                 case Key.Z:
+                    if (inTextBox) break;
                     e.Handled = true;
                     await vm.RedoAsync();
                     break;

@@ -229,6 +229,7 @@ public partial class MainWindow : Window
             // changes.
             doc.DiscardRecovery();
         }
+        foreach (var tab in _shell.Tabs) tab.Release();
 
         OpenWindows.Remove(this);
     }
@@ -329,6 +330,7 @@ public partial class MainWindow : Window
 
         vm.DiscardRecovery();
         _shell.CloseTab(vm);
+        vm.Release();
     }
 
     private async void OnTabMenuClick(object? sender, RoutedEventArgs e)

@@ -287,6 +287,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { ok = false; vm.ReportError(Loc.F($"Konnte nicht geöffnet werden: {ex.Message}")); }
         if (ok) return;
         _shell.CloseTab(vm);
+        vm.Release();
         // The loader's message goes to the tab that is shown once the failed one is gone.
         if (vm.StatusMessage != null) _shell.Active?.ReportError(vm.StatusMessage);
     }
@@ -345,8 +346,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// Abkürzungen wie „Umwandeln nach Word": erst eine Datei wählen, dann das Ziel.
     /// Wird abgebrochen, ist danach einfach kein Dokument da – der Klick tut dann nichts.
+    /// Gibt das Fenster zurück, das die gewählte Datei zeigt.
     /// </summary>
-    private async Task<bool> PickOpenPdfAsync()
+    private async Task<MainWindow?> PickOpenPdfAsync()
     {
         var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
@@ -354,31 +356,32 @@ public partial class MainWindow : Window
             AllowMultiple = false,
             FileTypeFilter = new[] { new FilePickerFileType("PDF") { Patterns = new[] { "*.pdf" } } }
         });
-        if (files.Count == 0) return false;
+        if (files.Count == 0) return null;
         var path = files[0].TryGetLocalPath();
-        if (path == null) return false;
+        if (path == null) return null;
         await OpenPathAsync(path);
-        // Only this window's active tab is checked after opening.
-        return DataContext is MainViewModel viewModel2 && viewModel2.HasDocument;
+        // The file may now be shown in another window (already open there, or one window per
+        // file); the action runs where the picked file is the active tab.
+        return OpenWindows.FirstOrDefault(w => w._shell.Active is { } shown && shown == w._shell.FindByPath(path));
     }
 
     private async void OnNewBlankClick(object? sender, RoutedEventArgs e)
         => await OpenInNewTab(vm => vm.NewBlankAsync());
 
     private async void OnHotToWordClick(object? sender, RoutedEventArgs e)
-    { if (await PickOpenPdfAsync()) OnExportWordClick(sender, e); }
+    { if (await PickOpenPdfAsync() is { } window) window.OnExportWordClick(sender, e); }
 
     private async void OnHotToExcelClick(object? sender, RoutedEventArgs e)
-    { if (await PickOpenPdfAsync()) OnExportExcelClick(sender, e); }
+    { if (await PickOpenPdfAsync() is { } window) window.OnExportExcelClick(sender, e); }
 
     private async void OnHotToImagesClick(object? sender, RoutedEventArgs e)
-    { if (await PickOpenPdfAsync()) OnExportImagesClick(sender, e); }
+    { if (await PickOpenPdfAsync() is { } window) window.OnExportImagesClick(sender, e); }
 
     private async void OnHotMergeClick(object? sender, RoutedEventArgs e)
-    { if (await PickOpenPdfAsync()) OnMergeClick(sender, e); }
+    { if (await PickOpenPdfAsync() is { } window) window.OnMergeClick(sender, e); }
 
     private async void OnHotSplitClick(object? sender, RoutedEventArgs e)
-    { if (await PickOpenPdfAsync()) OnSplitClick(sender, e); }
+    { if (await PickOpenPdfAsync() is { } window) window.OnSplitClick(sender, e); }
 
     private async void OnSaveClick(object? sender, RoutedEventArgs e) => await SaveAsync();
     private async void OnSaveAsClick(object? sender, RoutedEventArgs e) => await SaveAsAsync();

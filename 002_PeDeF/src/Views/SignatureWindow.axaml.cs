@@ -28,6 +28,7 @@ public partial class SignatureWindow : Window
     private readonly ObservableCollection<AnnotationData> _strokes = new();
     private byte[]? _sourceImage;
     private byte[]? _image;
+    private readonly List<Bitmap> _savedPreviews = [];
 
     public SignatureWindow()
     {
@@ -42,6 +43,8 @@ public partial class SignatureWindow : Window
     private void ShowSaved()
     {
         SavedPanel.Children.Clear();
+        _savedPreviews.ForEach(preview => preview.Dispose());
+        _savedPreviews.Clear();
         foreach (var path in _store.List())
         {
             byte[] png;
@@ -57,6 +60,7 @@ public partial class SignatureWindow : Window
             {
                 continue;
             }
+            _savedPreviews.Add(bitmap);
             var paste = new Button
             {
                 Content = new Image { Source = bitmap, Height = 44, MaxWidth = 150 },
@@ -125,7 +129,9 @@ public partial class SignatureWindow : Window
     {
         if (TypedPreview is null || FontChoice is null) return;
         _typed = RenderTyped(TypedText.Text?.Trim(), FontChoice.SelectedItem as string ?? Fonts[0]);
+        var old = TypedPreview.Source as Bitmap;
         TypedPreview.Source = _typed is null ? null : new Bitmap(new MemoryStream(_typed));
+        old?.Dispose();
     }
 
     private static byte[]? RenderTyped(string? text, string family)
@@ -158,8 +164,13 @@ public partial class SignatureWindow : Window
             ]
         });
         if (files.Count == 0 || files[0].TryGetLocalPath() is not { } path) return;
+        ImageError.Text = null;
         try { _sourceImage = await File.ReadAllBytesAsync(path); }
-        catch { _sourceImage = null; }
+        catch (Exception ex)
+        {
+            _sourceImage = null;
+            ImageError.Text = Loc.F($"Konnte nicht geöffnet werden: {ex.Message}");
+        }
         PrepareImage();
     }
 
@@ -171,7 +182,9 @@ public partial class SignatureWindow : Window
         _image = _sourceImage is null
             ? null
             : PrepareImage(_sourceImage, RemoveBackground.IsChecked == true);
+        var old = ImagePreview.Source as Bitmap;
         ImagePreview.Source = _image is null ? null : new Bitmap(new MemoryStream(_image));
+        old?.Dispose();
     }
 
     /// <summary>
