@@ -53,7 +53,9 @@ public partial class MainWindow : Window
 
     private async void OnSplitClick(object? sender, RoutedEventArgs e)
     {
-        if (DataContext is not MainViewModel { Session: not null } vm) return;
+        // A read-only document holds its pages unprotected, so splitting it, like extracting, is
+        // refused instead of writing copies without the file's protection.
+        if (DataContext is not MainViewModel { Session: not null } vm || !vm.EnsureEditable()) return;
         var groups = await new SplitWindow(vm.Pages.Count).ShowDialog<IReadOnlyList<IReadOnlyList<int>>?>(this);
         if (groups is null || !vm.EnsureLicensedForOutput()) return;
         var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = Loc.T("Zielordner") });
