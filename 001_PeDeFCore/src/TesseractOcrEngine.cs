@@ -1,10 +1,10 @@
-using TesseractCSharp;
+using Tesseract;
 
 namespace PeDeF.Core;
 
 /// <summary>
 /// <see cref="IOcrEngine"/> auf Basis der Tesseract-OCR-Bibliothek
-/// (<c>TesseractCSharp</c>).
+/// (<c>Tesseract</c>).
 /// </summary>
 public sealed class TesseractOcrEngine : IOcrEngine, IDisposable
 {
