@@ -351,15 +351,15 @@ public static class PdfCommentService
 
         var rect = annot.Elements.GetRectangle("/Rect");
         double ox = Math.Min(rect.X1, rect.X2), oy = Math.Min(rect.Y1, rect.Y2);
-        double old_w = Math.Abs(rect.X2 - rect.X1), old_h = Math.Abs(rect.Y2 - rect.Y1);
+        double oldWidth = Math.Abs(rect.X2 - rect.X1), oldHeight = Math.Abs(rect.Y2 - rect.Y1);
         // Width and height are clamped to at least 0.002 in normalized units so the new /Rect
         // never collapses and the scale stays finite.
         var (l, b, right, top) = space.ToUserRect(x, y,
             Math.Max(width, 0.002), Math.Max(height, 0.002));
         // sx and sy scale /L, /QuadPoints, /Vertices and /InkList from the old /Rect to the new
         // one. A zero-size old rectangle keeps scale 1 and only moves the shape.
-        double sx = old_w > 0 ? (right - l) / old_w : 1;
-        double sy = old_h > 0 ? (top - b) / old_h : 1;
+        double sx = oldWidth > 0 ? (right - l) / oldWidth : 1;
+        double sy = oldHeight > 0 ? (top - b) / oldHeight : 1;
 
         (double X, double Y) MovePoint(double px, double py) => (l + (px - ox) * sx, b + (py - oy) * sy);
 
@@ -391,7 +391,7 @@ public static class PdfCommentService
             // scale from the old /Rect converted back. Example: an old width of 0.2 and a new
             // width of 0.4 give kx = 2.
             var (nx0, ny0, nw, nh) =
-                space.ToNormalizedRect(ox, oy, ox + old_w, oy + old_h);
+                space.ToNormalizedRect(ox, oy, ox + oldWidth, oy + oldHeight);
             // A zero extent on one axis falls back to scale 1 on that axis.
             double kx = nw > 0 ? width / nw : 1;
             double ky = nh > 0 ? height / nh : 1;

@@ -30,7 +30,7 @@ public static class PdfCompressionService
         // modified. Modify mode is needed so that image dictionaries and streams can be rewritten
         // before saving.
         using var doc = PdfReader.Open(new MemoryStream(pdf, false), PdfDocumentOpenMode.Modify);
-        // 08d: Stufe steuert Aggressivität (Strong: kleiner + schlechter).
+        // Die Stufe steuert die Aggressivität (Strong: kleiner + schlechter).
         if (level != CompressionLevel.Lossless) // Lossless: kein Bild-Umbau
         {
             // Strong limits the longest edge to 1100 px at JPEG quality 50. Every other
