@@ -7,7 +7,7 @@ namespace PeDeF.Localization;
 // =========================
 // Extended markup extension
 // =========================
-public sealed class T(string text = null) : MarkupExtension(key : text)
+public sealed class T(string text = null) : FormattedKey(key : text)
 {
     /// <summary>
     /// Resolves the key through Loc.T at call time, so the result follows the language
@@ -26,12 +26,12 @@ public sealed class T(string text = null) : MarkupExtension(key : text)
 // =========================
 // Core extension with .Format
 // =========================
-public class MarkupExtension
+public class FormattedKey
 {
     private readonly string _text;
     private string _format;
 
-    public MarkupExtension(string key)
+    public FormattedKey(string key)
     {
         _text = key;
     }
@@ -59,11 +59,11 @@ public class MarkupExtension
 // =========================
 // Markup support
 // =========================
-public sealed class T2 : Avalonia.Markup.Xaml.MarkupExtension
+public sealed class StringsExtension : Avalonia.Markup.Xaml.MarkupExtension
 {
     private readonly string _key;
 
-    public T2(string text = null)
+    public StringsExtension(string text = null)
         : base()
     {
         // The key is kept so ProvideValue can look it up again later and pick up a language change
