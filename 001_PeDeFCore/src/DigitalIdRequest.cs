@@ -1,7 +1,7 @@
 namespace PeDeF.Core;
 
 /// <summary>
-///     自己署名のデジタルIDを作るときに書き込む身元情報。ここに機微情報は無い。
+/// Die Angaben zur Person, die in eine selbst signierte digitale ID geschrieben werden; nichts davon ist vertraulich.
 /// </summary>
 public sealed record DigitalIdRequest(
     string Name,

@@ -60,7 +60,7 @@ public static class PageRange
 
         if (indices.Count == 0)
         {
-            throw new FormatException(Loc.F(System.Runtime.CompilerServices.FormattableStringFactory.Create("„{0}“ trifft keine der {1} Seiten.", (text ?? ""), pageCount)));
+            throw new FormatException(Loc.F($"„{text ?? ""}“ trifft keine der {pageCount} Seiten."));
         }
 
         return indices.ToList();
@@ -105,7 +105,7 @@ public static class PageRange
     {
         if (!int.TryParse(text, out var number) || number < 1)
         {
-            throw new FormatException(Loc.F(System.Runtime.CompilerServices.FormattableStringFactory.Create("„{0}“ ist keine gültige Seitenangabe (Beispiel: 1-3, 5).", text)));
+            throw new FormatException(Loc.F($"„{text}“ ist keine gültige Seitenangabe (Beispiel: 1-3, 5)."));
         }
 
         return number;

@@ -6,7 +6,7 @@ using PdfSharp.Pdf.IO;
 namespace PeDeF.Core;
 
 /// <summary>
-/// In-Memory-Bearbeitungssitzung für die Ansicht (09a). Alle seitenweisen
+/// In-Memory-Bearbeitungssitzung für die Ansicht. Alle seitenweisen
 /// Operationen laufen ohne Zwischendateien. Jeder erfolgreiche Schritt legt
 /// die vorherigen Bytes im Undo-Stack ab (Deckel 30).
 ///
@@ -208,7 +208,7 @@ public sealed class PdfEditSession
     }
 
     /// <summary>Leeres Dokument mit einer A4-Seite.</summary>
-    public static PdfEditSession CreateBlank() => CreateBlank(PageSize.A4.Item1, PageSize.A4.Item2);
+    public static PdfEditSession CreateBlank() => CreateBlank(PageSize.A4.Width, PageSize.A4.Height);
 
     /// <summary>Leeres Dokument mit einer Seite in angegebener Größe (Punkt).</summary>
     public static PdfEditSession CreateBlank(double widthPt, double heightPt)
@@ -234,7 +234,7 @@ public sealed class PdfEditSession
     // ---------------------------------------------------------------
 
     /// <summary>Seiten im Uhrzeigersinn um <paramref name="degreesClockwise"/>
-    /// drehen (negativ = gegen den Uhrzeigersinn; T8-A5/T8-A6).</summary>
+    /// drehen (negativ = gegen den Uhrzeigersinn).</summary>
     public void RotatePages(IReadOnlyList<int> pageIndices, int degreesClockwise)
     {
         // This check runs before Apply, so an invalid angle creates no undo step.
@@ -255,7 +255,7 @@ public sealed class PdfEditSession
         });
     }
 
-    /// <summary>Seiten löschen (mind. eine bleibt; T8-A9/T8-A10).</summary>
+    /// <summary>Seiten löschen (mind. eine bleibt).</summary>
     public void DeletePages(IReadOnlyList<int> pageIndices)
     {
         // Duplicates are removed before the count is taken. Deleting indices 2 and 2 on a two-page
@@ -387,7 +387,7 @@ public sealed class PdfEditSession
         IsDirty = true;
     }
 
-    /// <summary>Kopie speichern (T8-A16). Pfad und Dirty-Zustand der Sitzung
+    /// <summary>Kopie speichern. Pfad und Dirty-Zustand der Sitzung
     /// bleiben unverändert.</summary>
     public void SaveCopy(string path)
     {
@@ -433,7 +433,7 @@ public sealed class PdfEditSession
         IsDirty = false;
     }
 
-    /// <summary>Unter dem bisherigen Pfad speichern (T8-A19).</summary>
+    /// <summary>Unter dem bisherigen Pfad speichern.</summary>
     public void SaveInPlace()
     {
         if (FilePath is null)
@@ -443,7 +443,7 @@ public sealed class PdfEditSession
         Save(FilePath);
     }
 
-    /// <summary>Ausgewählte Seiten als neues PDF speichern (T8-A23).</summary>
+    /// <summary>Ausgewählte Seiten als neues PDF speichern.</summary>
     public void ExportPages(IReadOnlyList<int> pageIndices, string targetPath)
     {
         // Indices are taken in the order given. Duplicates produce repeated pages.
@@ -461,7 +461,7 @@ public sealed class PdfEditSession
         output.Save(targetPath);
     }
 
-    /// <summary>Jede Seite als eigene Datei speichern (T8-A24).</summary>
+    /// <summary>Jede Seite als eigene Datei speichern.</summary>
     public IReadOnlyList<string> SplitToSinglePages(string targetDirectory, string baseName)
     {
         using var source = LoadDocument(_current, null, PdfDocumentOpenMode.Import);
@@ -505,7 +505,7 @@ public sealed class PdfEditSession
     // ---------------------------------------------------------------
 
     /// <summary>Alle Seiten einer weiteren PDF an <paramref name="atIndex"/>
-    /// einfügen (T8-A14/-A15).</summary>
+    /// einfügen.</summary>
     public void InsertPagesFromPdf(string otherPath, int atIndex, string? otherPassword = null)
     {
         Apply(doc =>
@@ -521,7 +521,7 @@ public sealed class PdfEditSession
         });
     }
 
-    /// <summary>Mehrere PDFs vollständig anhängen (T8-A25-T8-A28).</summary>
+    /// <summary>Mehrere PDFs vollständig anhängen.</summary>
     public void AppendPdfs(IReadOnlyList<string> otherPaths)
     {
         Apply(doc =>
@@ -537,7 +537,7 @@ public sealed class PdfEditSession
         });
     }
 
-    /// <summary>Seiten beschneiden (T8-A29): setzt CropBox und MediaBox.
+    /// <summary>Seiten beschneiden: setzt CropBox und MediaBox.
     /// Die Kanten sind Anteile (0–1) der angezeigten Seite, gemessen von links
     /// bzw. von oben.</summary>
     public void CropPages(IReadOnlyList<int> pageIndices, double left, double top, double right, double bottom)
@@ -558,7 +558,7 @@ public sealed class PdfEditSession
         });
     }
 
-    /// <summary>Größe reduzieren (T8-A30): <paramref name="level"/> wählt die
+    /// <summary>Größe reduzieren: <paramref name="level"/> wählt die
     /// Stufe, siehe <see cref="PdfCompressionService"/>.</summary>
     public void Compress(CompressionLevel level = CompressionLevel.Lossless) =>
         ReplaceWithUndo(PdfCompressionService.Compress(_current, level));

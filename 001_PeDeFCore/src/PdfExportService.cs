@@ -15,7 +15,7 @@ public sealed class PdfExportService
     private const double A4Width = 595.28;  // PDF-Punkte (1/72")
     private const double A4Height = 841.89;
 
-    /// <summary>Eine Bilddatei pro Seite (T8-A22) in der Auflösung
+    /// <summary>Eine Bilddatei pro Seite in der Auflösung
     /// <paramref name="dpi"/>. Grund-Format PNG.</summary>
     public IReadOnlyList<string> ExportPagesAsImages(byte[] pdfBytes, string targetDirectory, string baseName,
         ImageExportFormat format = ImageExportFormat.Png, int dpi = 200)
@@ -46,8 +46,7 @@ public sealed class PdfExportService
         return files;
     }
 
-    /// <summary>Bilder in ein neues PDF, je Bild eine zentrierte A4-Seite
-    /// (T8-A20-T8-A21).</summary>
+    /// <summary>Bilder in ein neues PDF, je Bild eine zentrierte A4-Seite.</summary>
     public void ImagesToPdf(IReadOnlyList<string> imagePaths, string targetPath)
     {
         if (imagePaths.Count == 0)
