@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace PeDeF.Core;
 
 /// <summary>
-/// One device-level record (portable ADR-0 §7) — <i>not</i> per document: reading rate, window state, language,
+/// One device-level record — <i>not</i> per document: reading rate, window state, language,
 /// theme and view defaults. No personal content lives here, and nothing leaves the device.
 /// </summary>
 public sealed class AppSettings

@@ -179,7 +179,7 @@ public static class MacPrintService {
             paper is not null && MediaSizeHundredthsMm(paper) is var mm && mm != null
                 ? (mm.Value.width * PointsPerInch / HundredthsMmPerInch,
                    mm.Value.height * PointsPerInch / HundredthsMmPerInch)
-                : (595.28, 841.89); // A4 as last resort
+                : PageSize.A4; // A4 as last resort
         // Hundredths of a millimetre times 72 / 2540 give points: A4 at 21000 x 29700 becomes
         // 595.28 x 841.89, the same as the fallback.
         byte[] pdf = SheetsPdf(options, paperPt, renderPage, pageSizePt);
