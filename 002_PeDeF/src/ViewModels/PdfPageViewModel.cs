@@ -60,7 +60,7 @@ public sealed class PdfPageViewModel : ObservableObject
     /// Points are 1/72 inch and Avalonia units are 1/96 inch, so 612 pt at zoom 1.0 gives 816
     /// units.
     /// </summary>
-    public double DisplayWidth => WidthPt * (96.0 / 72.0) * Owner.ZoomFactor;
+    public double DisplayWidth => WidthPt * MainViewModel.PixelsPerPoint * Owner.ZoomFactor;
 
     /// <summary>
     /// Image has a private setter and no generated notification, so this method is the only way a
